@@ -690,7 +690,7 @@ namespace Wellenor.Common
 			{
 				lows.Info("Loading " + path + " into IGraphBuilder" );
 				
-				IStorage storage = API.StgOpenStorage(path, 0, STGM.TRANSACTED | STGM.READWRITE, 0,0);
+				IStorage storage = DShowNET.API.StgOpenStorage(path, 0, STGM.TRANSACTED | STGM.READWRITE, 0,0);
 				
 				IPersistStream perpst;
 				UCOMIStream stream = storage.OpenStream("ActiveMovieGraph", IntPtr.Zero, STGM.READWRITE | STGM.SHARE_EXCLUSIVE, 0);

@@ -180,9 +180,9 @@ namespace Wellenor.Common
 
 		public static string AppendDirectoryIfNoDirectory(string sfile, string sdirectory)
 		{
-            // UNC paths and paths with a drive letter are returned unchanged; anything else is
-            // joined to the directory.
-            if (sfile.IndexOf(@"\\") == 0 || sfile.IndexOf(":")==1)
+            // UNC paths, paths with a drive letter and other rooted paths are returned unchanged;
+            // anything else is joined to the directory.
+            if (sfile.IndexOf(@"\\") == 0 || sfile.IndexOf(":")==1 || Path.IsPathRooted(sfile))
 			{
 				return sfile;
 			}

@@ -14,7 +14,27 @@ namespace Wellenor.Common
 		Hide = 0x10,
 		Empty = 0x20,
 		Method = 0x40,
-		ExternalEnum = 0x80
+		ExternalEnum = 0x80,
+		Analyzer = 0x100,
+		ContextFile = 0x200,
+		ContextInput = 0x400,
+		ContextKey = 0x800,
+		Directory = 0x1000,
+		EditableList = 0x2000,
+		File = 0x4000,
+		FolderBrowse = 0x8000,
+		FreeformTextbox = 0x10000,
+		Generic = 0x20000,
+		Input = 0x40000,
+		Integer = 0x80000,
+		List = 0x100000,
+		Metadata = 0x200000,
+		Numeric = 0x400000,
+		PropertyContextTextbox = 0x800000,
+		String = 0x1000000,
+		StringList = 0x2000000,
+		TextBox = 0x4000000,
+		Time = 0x8000000
 	}
 
 	/// <summary>

@@ -3,6 +3,7 @@ using System.Drawing;
 using System.ComponentModel;
 using System.Windows.Forms;
 using System.Threading;
+using Wellenor.Common.DVRMSFileWatcher;
 
 namespace Wellenor.DVRMSFileWatcher
 {

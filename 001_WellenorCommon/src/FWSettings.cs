@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using Wellenor.Common;
 
-namespace Wellenor.DVRMSFileWatcher
+namespace Wellenor.Common.DVRMSFileWatcher
 {
 	/// <summary>
 	/// Instances are written to DVRMSFileWatcher.xml by Save and read back by Load.
@@ -25,6 +25,8 @@ namespace Wellenor.DVRMSFileWatcher
 		private bool _logUpdate = false;
 		private bool _logCreate = false;
 		private bool _logCheck = false;
+		private int _numWorkers = 1;
+		private string _watchFilter = "*.dvr-ms";
 
 		public string ProcessExe
 		{
@@ -90,6 +92,24 @@ namespace Wellenor.DVRMSFileWatcher
 		{
 			get { return _logCheck; }
 			set { _logCheck = value; }
+		}
+
+		/// <summary>
+		/// How many profiles may run at once after a throttle.
+		/// </summary>
+		public int NumWorkers
+		{
+			get { return _numWorkers; }
+			set { _numWorkers = value; }
+		}
+
+		/// <summary>
+		/// The files watched, e.g. "*.dvr-ms;*.mpg".
+		/// </summary>
+		public string WatchFilter
+		{
+			get { return _watchFilter; }
+			set { _watchFilter = value; }
 		}
 
         /// <summary>
