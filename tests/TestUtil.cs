@@ -1,6 +1,10 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
+using DirectShowLib.SBE;
 using Wellenor.Common;
 using Xunit;
 
@@ -67,6 +71,139 @@ namespace Wellenor.Tests
                 p.WaitForExit();
             Assert.True(File.Exists(path), "ffmpeg made no " + path);
             return path;
+        }
+
+        /// <summary>
+        /// Saves a profile of the given steps; a step whose Ordinal is 0 gets its place (1, 2, ...).
+        /// </summary>
+        public static void SaveProfile(string name, params BaseAction[] steps)
+        {
+            ActionCollection ac = new ActionCollection();
+            ac.Name = name;
+            for (int i = 0; i < steps.Length; i++)
+            {
+                if (steps[i].Ordinal == 0)
+                    steps[i].Ordinal = i + 1;
+                ac.Add(steps[i]);
+            }
+            lows.SaveProfile(ac);
+        }
+
+        /// <summary>
+        /// Runs DVRMStoMPEG.exe on a file with a profile named by /act=.
+        /// </summary>
+        public static string RunProfile(string profile, string inputFile, string moreArgs = "", Action<Process> whileRunning = null)
+        {
+            return Run("DVRMStoMPEG.exe", string.Format("/if=\"{0}\" /act={1} {2}", inputFile, profile, moreArgs), whileRunning);
+        }
+
+        /// <summary>
+        /// Like Run, but keeps each line printed with the time it came.
+        /// </summary>
+        public static List<KeyValuePair<DateTime, string>> RunTimed(string exe, string args)
+        {
+            List<KeyValuePair<DateTime, string>> lines = new List<KeyValuePair<DateTime, string>>();
+            ProcessStartInfo psi = new ProcessStartInfo("mono", Path.Combine(InstallDir, exe) + " " + args);
+            psi.UseShellExecute = false;
+            psi.RedirectStandardOutput = true;
+            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            psi.EnvironmentVariables["LD_LIBRARY_PATH"] = Path.Combine(RepoDir, "bin");
+            using (Process p = new Process())
+            {
+                p.StartInfo = psi;
+                p.OutputDataReceived += (s, e) =>
+                {
+                    if (e.Data != null)
+                        lock (lines)
+                            lines.Add(new KeyValuePair<DateTime, string>(DateTime.Now, e.Data));
+                };
+                p.Start();
+                p.BeginOutputReadLine();
+                Assert.True(p.WaitForExit(120000), exe + " did not end");
+                p.WaitForExit();
+            }
+            return lines;
+        }
+
+        /// <summary>
+        /// A Context as DVRMStoMPEG.exe makes it, with String metadata from key/value pairs.
+        /// </summary>
+        public static Hashtable NewContext(string inputFile, string outputFile, params string[] metaKeyValues)
+        {
+            Hashtable meta = new Hashtable();
+            for (int i = 0; i + 1 < metaKeyValues.Length; i += 2)
+                meta[metaKeyValues[i]] = new MetadataItem(metaKeyValues[i], metaKeyValues[i + 1], MetadataItemType.String);
+            Hashtable context = new Hashtable();
+            context["HideProgress"] = false;
+            context["Debug"] = false;
+            context["InputFile"] = inputFile;
+            context["OutputFile"] = outputFile;
+            context["MetaData"] = meta;
+            return context;
+        }
+
+        /// <summary>
+        /// Runs one step in this process with BaseActionRunner and says whether it succeeded;
+        /// what it logged is returned in log.
+        /// </summary>
+        public static bool RunStep(BaseAction step, Hashtable context, out string log)
+        {
+            step.Context = context;
+            lows.ClearOutput();
+            lows.writeToConsole = false;
+            try
+            {
+                new BaseActionRunner(step).Run();
+            }
+            finally
+            {
+                lows.writeToConsole = true;
+                log = lows.Output;
+            }
+            return (bool)typeof(BaseAction).GetProperty("Success", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(step, null);
+        }
+
+        public static bool RunStep(BaseAction step, Hashtable context)
+        {
+            string log;
+            return RunStep(step, context, out log);
+        }
+
+        /// <summary>
+        /// Writes the Sage show info "&lt;file&gt;.xml" beside a recording (read with UseSage): one
+        /// airing with a UTC start and a duration in seconds.
+        /// </summary>
+        public static void WriteSageXml(string recording, string title, DateTime startUtc, int durationSeconds)
+        {
+            File.WriteAllText(recording + ".xml", string.Format(
+                "<sageShowInfo><showList><show><title>{0}</title><airing channelId=\"7\" startTime=\"{1}\" duration=\"{2}\"/>" +
+                "</show></showList></sageShowInfo>", title, startUtc.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture), durationSeconds));
+        }
+
+        /// <summary>
+        /// The README's step for the programs that actions start, done for the tests' install
+        /// folder: links under Applications to Debian's ffmpeg and to the launchers of
+        /// stubs/applications (mencoder, comskip), and the ComXml folder.
+        /// </summary>
+        public static void LinkApplications()
+        {
+            string apps = Path.Combine(InstallDir, "Applications");
+            string launchers = Path.Combine(RepoDir, "stubs", "applications");
+            string[][] links =
+            {
+                new[] { "/usr/bin/ffmpeg", "Ffmpeg/ffmpeg_MPGMUX.exe" },
+                new[] { "/usr/bin/ffmpeg", "ConvertFfmpeg/Ffmpeg.exe" },
+                new[] { Path.Combine(launchers, "Mencoder.exe"), "Mencoder/Mencoder.exe" },
+                new[] { Path.Combine(launchers, "comskip.exe"), "comskip.exe" },
+            };
+            foreach (string[] link in links)
+            {
+                string path = Path.Combine(apps, link[1]);
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                using (Process p = Process.Start("ln", string.Format("-sfn \"{0}\" \"{1}\"", link[0], path)))
+                    p.WaitForExit();
+            }
+            Directory.CreateDirectory(Path.Combine(InstallDir, "ComXml"));
         }
 
         public static void SaveSettings(Settings s)

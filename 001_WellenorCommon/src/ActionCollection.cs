@@ -67,9 +67,13 @@ namespace Wellenor.Common
 
 		#endregion
 
-		public void Run(Hashtable Context)
+		/// <summary>
+		/// Returns false when a step that fails without ContinueOnFail stops the list.
+		/// </summary>
+		public bool Run(Hashtable Context)
 		{
-			FWSettings setting = new FWSettings();
+			bool success = true;
+			FWSettings setting = FWSettings.Load();
 			// The throttler is always released in the finally block, even when a step fails or
 			// throws.
 			using(DVRMStoMpegSemaphore throttler = new DVRMStoMpegSemaphore(setting.NumWorkers))
@@ -104,19 +108,20 @@ namespace Wellenor.Common
 						if ((!act.Success) &&(!act.ContinueOnFail))
 						{
 							// A background thread does not keep the process alive, but a timed-out
-							// step keeps running unless it is suspended.
+							// step keeps running unless it is aborted.
 							if (t.IsAlive)
 							{
 								try
 								{
-									t.Suspend();
+									t.Abort();
 								}
 								catch
 								{
-									lows.Info("Could not suspend thread");
+									lows.Info("Could not abort thread");
 								}
 							}
 							lows.Info("Action did not complete successfully");
+							success = false;
 							break;
 						}
 						GC.Collect();	// release the handle on the temp file
@@ -143,6 +148,7 @@ namespace Wellenor.Common
 					lows.Info(string.Format("Total Duration = {0}", totTime.ToString()));
 				}
 			}
+			return success;
 		}
 	}
 

@@ -214,6 +214,14 @@ namespace Wellenor.Common
 			return BaseSettings.AppendToFileName(inFileName, textToAppend);
 		}
 
+		/// <summary>
+		/// Starts a program, or opens a document, through the shell.
+		/// </summary>
+		public static void ShellEx(string fileName, string arguments)
+		{
+			System.Diagnostics.Process.Start(fileName, arguments);
+		}
+
 		#endregion
 
 		protected void act_ProgressChanged(object sender, ProgressChangedEventArgs e)

@@ -303,6 +303,29 @@ namespace Wellenor.Common
                 lows.Info("Could not set the wake up timer");
         }
 
+        /// <summary>
+        /// Wakes a computer on the network: sends the magic packet (6 bytes 0xFF, then the MAC
+        /// 16 times) by UDP to the wake-on-LAN address and port of the settings. The MAC is 12 hex
+        /// digits, separated or not by ':' or '-'.
+        /// </summary>
+        public static void WakeUp(string macAddress)
+        {
+            string hex = macAddress.Replace(":", "").Replace("-", "").Trim();
+            if (!System.Text.RegularExpressions.Regex.IsMatch(hex, "^[0-9A-Fa-f]{12}$"))
+                throw new FormatException(string.Format("{0} is not a MAC address", macAddress));
+            byte[] packet = new byte[6 + 16 * 6];
+            for (int i = 0; i < 6; i++)
+                packet[i] = 0xFF;
+            for (int i = 6; i < packet.Length; i++)
+                packet[i] = Convert.ToByte(hex.Substring((i % 6) * 2, 2), 16);
+            Settings settings = new Settings();
+            using (System.Net.Sockets.UdpClient client = new System.Net.Sockets.UdpClient())
+            {
+                client.EnableBroadcast = true;
+                client.Send(packet, packet.Length, settings.WakeOnLanAddress, settings.WakeOnLanPort);
+            }
+        }
+
         #endregion
     }
 }

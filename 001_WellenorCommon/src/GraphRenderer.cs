@@ -9,6 +9,7 @@ using System.Runtime.InteropServices;
 /// Carries a whole-number percentage; RunGraph raises 0 first, then only positive values that
 /// differ from the last one raised, and 100 once the graph completes.
 /// </summary>
+[System.Serializable]
 public class ProgressChangedEventArgs : System.EventArgs
 {
 	public readonly int ProgressPercentage;

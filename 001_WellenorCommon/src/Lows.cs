@@ -138,8 +138,8 @@ namespace Wellenor.Common
 			}
 			else
 			{
-				int iPos      = sFile.LastIndexOf(@"\");
-				// With no backslash the path is rejected; a backslash at index 0 or 1 skips the
+				int iPos      = sFile.LastIndexOf(Path.DirectorySeparatorChar);
+				// With no directory separator the path is rejected; one at index 0 or 1 skips the
 				// folder check.
 				if (iPos == -1 || iPos > 1 && Directory.Exists(sFile.Substring(0,iPos)) == false)
 					throw new Exception("The path does not exist for property " + sDescription);
@@ -476,7 +476,7 @@ namespace Wellenor.Common
                                 {
                                     // try alternate extensions
                                     // comma separated values "*.dvr-ms;*.mpg;...;"
-                                    DVRMSFileWatcher.FWSettings DWSettings = new DVRMSFileWatcher.FWSettings();
+                                    DVRMSFileWatcher.FWSettings DWSettings = DVRMSFileWatcher.FWSettings.Load();
                                     // WatchFilter is split on "*", ";" and ",", so
                                     // "*.dvr-ms;*.mpg" yields ".dvr-ms" and ".mpg" for
                                     // ChangeFileExtension.

@@ -7,6 +7,9 @@ namespace Wellenor.Common
     {
         None = 0,
         FileInfo = 0x01,
-        MediaInfo = 0x02
+        MediaInfo = 0x02,
+        Attributes = 0x04,
+        Duration = 0x08,
+        Totals = 0x10
     }
 }

@@ -58,6 +58,8 @@ namespace Wellenor.Common
         private string _sageServer = "http://127.0.0.1:8080";
         private string _sageUsername = string.Empty;
         private string _sagePassword = string.Empty;
+        private string _wakeOnLanAddress = "255.255.255.255";
+        private int _wakeOnLanPort = 9;
 
         public Settings()
         {
@@ -123,16 +125,6 @@ namespace Wellenor.Common
                 string pub = Environment.GetEnvironmentVariable("PUBLIC");
                 return Path.Combine(string.IsNullOrEmpty(pub) ? Environment.GetFolderPath(Environment.SpecialFolder.Personal) : pub, "Recorded TV");
             }
-        }
-
-        public static Profiles GetProfiles()
-        {
-            return lows.GetProfiles();
-        }
-
-        public static ConditionProfiles GetConditions()
-        {
-            return lows.GetConditions();
         }
 
         public string TempDirectory
@@ -277,6 +269,21 @@ namespace Wellenor.Common
         {
             get { return _sagePassword; }
             set { _sagePassword = value; }
+        }
+
+        /// <summary>
+        /// Where wake-on-LAN packets go.
+        /// </summary>
+        public string WakeOnLanAddress
+        {
+            get { return _wakeOnLanAddress; }
+            set { _wakeOnLanAddress = value; }
+        }
+
+        public int WakeOnLanPort
+        {
+            get { return _wakeOnLanPort; }
+            set { _wakeOnLanPort = value; }
         }
     }
 }

@@ -86,10 +86,10 @@ namespace Wellenor.Plugins
                     base.Success = false;
                     return;
                 }
-                // Invalid characters are stripped after the extension is added. "- -", which is
-                // left by an empty value between two separators, is collapsed to "-".
+                // Invalid characters are stripped after the extension is added. "-  -", which is
+                // left by an empty value between two " - " separators, is collapsed to "-".
                 string tmpName = string.Format("{0}{1}", 
-                    newFileName.ToString().Trim().Replace("- -","-"), 
+                    newFileName.ToString().Trim().Replace("-  -","-"), 
                     Path.GetExtension(ourFile)).Replace(":","").Replace(@"\","").Replace("/","")
                     .Replace("*", "").Replace("?", "").Replace("\"", "").Replace("<", "").Replace(">", "").Replace("|", "");
 

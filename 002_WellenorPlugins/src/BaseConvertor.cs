@@ -26,6 +26,8 @@ namespace Wellenor.Plugins
         [NonSerialized()]
         bool isHung = false;
         [NonSerialized()]
+        bool isFailed = false;
+        [NonSerialized()]
         ManualResetEvent mr;
 
         [PluginConfigure("Context File", ConfigType.Context)]
@@ -52,8 +54,7 @@ namespace Wellenor.Plugins
         }
 
         /// <summary>
-        /// Returns false only when progress stalled; a conversion that completes with an error
-        /// still returns true, and the error is only logged.
+        /// Returns false when progress stalled or the conversion completed with an error.
         /// </summary>
         protected bool ConvertFile(FileConverter con, int maxIterations)
         {
@@ -79,7 +80,7 @@ namespace Wellenor.Plugins
                 }
                 else
                 {
-                    return true;
+                    return !isFailed;
                 }
             }
             finally
@@ -135,8 +136,7 @@ namespace Wellenor.Plugins
         }
 
         /// <summary>
-        /// Releases the waiting thread whether the conversion succeeded or failed; the outcome is
-        /// only logged.
+        /// Releases the waiting thread whether the conversion succeeded or failed.
         /// </summary>
         protected void con_ConversionComplete(object sender, ConversionCompletedEventArgs e)
         {
@@ -147,6 +147,7 @@ namespace Wellenor.Plugins
             else
             {
                 lows.Info("Error: {0}", e.Error.ToString());
+                isFailed = true;
             }
             if (mr != null)
             {

@@ -483,7 +483,7 @@ namespace Wellenor.Plugins
 				}
 				else if (bs.StoreXmlWithFiles)
 				{
-					time = FindCommercials.ReadCommercials(Path.ChangeExtension(_fileToAnalyze, ".edl"));
+					time = FindCommercials.ReadCommercials(Path.ChangeExtension(_fileToAnalyze, ".xml"));
 				}
 				else
 				{

@@ -47,7 +47,7 @@ namespace Wellenor.Plugins
 					Context["TempMpeg"] = act.OutputFile;
 				}
 				
-                CheckWriteAccess(act.OutputFile);
+                BaseSettings.CheckWriteAccess(act.OutputFile);
 				
 				if (Context["MultiplexorFilterGuid"]!=null)
 					act.MultiplexorFilterGuid = (string)Context["MultiplexorFilterGuid"];

@@ -87,7 +87,7 @@ namespace Wellenor.Plugins
                 MetadataItem md = (MetadataItem)metaData["Duration"];
                 // Duration is held in 100-nanosecond units, so dividing by 10,000,000 gives whole
                 // seconds, e.g. 18,000,000,000 becomes 1800.
-                total_seconds = (long)md.Value / 10000000;
+                total_seconds = Convert.ToInt64(md.Value) / 10000000;
                 VideoSpan span_rec = new VideoSpan();
                 span_rec.File = new FileInfo(InputFile);
                 // The last span runs from the end of the final entry to the end of the recording.

@@ -2,8 +2,6 @@ using System;
 using Wellenor.Common;
 using System.Collections;
 using System.IO;
-using Toub.MediaCenter.Dvrms.Metadata;
-using Toub.MediaCenter.Dvrms.Conversion;
 
 namespace Wellenor.Plugins 
 {

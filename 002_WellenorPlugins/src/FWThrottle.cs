@@ -74,8 +74,7 @@ namespace Wellenor.Plugins
 
 		public override void Process()
 		{
-			_fw = new Wellenor.Common.DVRMSFileWatcher.FWSettings();
-			_fw.Load();
+			_fw = Wellenor.Common.DVRMSFileWatcher.FWSettings.Load();
 
             _fileName = (string)Context[ContextFile];
 

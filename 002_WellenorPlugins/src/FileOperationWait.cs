@@ -184,6 +184,9 @@ namespace Wellenor.Plugins
                             case FileOp.Exists:
                                 this.Success = File.Exists(filePath);
                                 break;
+                            case FileOp.NotExists:
+                                this.Success = !File.Exists(filePath);
+                                break;
                         }
                         // This runs for every operation, so Delete and recycle-bin leave an empty
                         // entry, and Exists overwrites the entry with the combined destination
@@ -209,6 +212,8 @@ namespace Wellenor.Plugins
 
 		private void CleanupArtifacts(string orgFile)
 		{
+			if (!_includeArtifacts)
+				return;
 			// Artifacts are files in the same folder with the same base name and any extension,
 			// e.g. "show.txt" beside "show.dvr-ms".
 			foreach (string artifact in Directory.GetFiles(Path.GetDirectoryName(orgFile), String.Format("{0}.*", Path.GetFileNameWithoutExtension(orgFile))))

@@ -49,7 +49,7 @@ namespace Wellenor.Plugins
 				else
 				{
 					CommercialCollection commercialCollection = null;
-					CommercialAnalyzer ca = new CommercialAnalyzer((string)Context["TempMpeg"], true);
+					CommercialAnalyzer ca = new CommercialAnalyzer((string)Context["TempMpeg"], AnalyzerPreference.Comskip);
 					using (ca)
 					{
 						ca.Progress += new AnalyzerProgressEventHandler(ca_Progress);

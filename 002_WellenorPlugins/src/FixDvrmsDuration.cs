@@ -243,8 +243,6 @@ namespace Wellenor.Plugins {
 
                         RunGraph(graphBuilder, sourceFilter, recordControl, _showStatus);
                     }
-                } catch (Exception e) {
-                    Console.WriteLine(e.Message);
                 } finally {
                     // The native handle is closed before deleting the key tree; deletion errors
                     // are ignored so cleanup never masks the result.

@@ -57,7 +57,11 @@ namespace Wellenor.Plugins
                 if (BaseSettings.ValidateSbeFile((string)Context[this.ContextFile]))
                 {
                     DtbVideoHeaderInfo vihdr = new DtbVideoHeaderInfo();
-                    vihdr.vih = FileInformation.GetSBEFrameSize((string)Context[this.ContextFile]);
+                    // A .vih cached by an earlier run is read back instead of the recording.
+                    if (File.Exists(Path.Combine(szPath, szCacheFile)))
+                        vihdr = (DtbVideoHeaderInfo)BaseSettings.DeserializeXml(Path.Combine(szPath, szCacheFile), typeof(DtbVideoHeaderInfo));
+                    else
+                        vihdr.vih = FileInformation.GetSBEFrameSize((string)Context[this.ContextFile]);
                     Hashtable metaData = (Hashtable)Context["MetaData"];
                     // The ATSC flag is read only when the metadata has that entry; otherwise it
                     // keeps its default.

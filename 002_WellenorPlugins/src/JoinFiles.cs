@@ -63,7 +63,7 @@ namespace Wellenor.Plugins {
 						// Duration is in 100-nanosecond units, and the integer division runs
 						// before the conversion to double, so the fraction is dropped:
 						// 18,005,000,000 gives 1800 seconds.
-						double runTime = (long)item.Value / 10000000;						
+						double runTime = Convert.ToInt64(item.Value) / 10000000;						
 						span.File = new FileInfo(name);
 						span.StartPosition = 0;
 						span.StopPosition  = runTime;

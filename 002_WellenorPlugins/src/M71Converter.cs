@@ -6,6 +6,7 @@ using System.Collections;
 using System.Runtime.InteropServices;
 using Toub.MediaCenter.Dvrms.Utilities;
 using Wellenor.Common;
+using DShowNET;
 using Toub.MediaCenter.Dvrms;
 
 namespace Wellenor.Plugins
@@ -47,14 +48,14 @@ namespace Wellenor.Plugins
 				IEnumFilters filtersEnum= graphBuilder.EnumFilters();
 				uint fetched = 0;
 				IBaseFilter filter = null;
-				filtersEnum.Next(1, ref filter, ref fetched);
+				filtersEnum.Next(1, out filter, out fetched);
 
 				//collect the unwanted filters
 				Guid filterClassId = Guid.Empty;
 				string strClassId;
 				while(filter != null)
 				{
-					filter.GetClassID(ref filterClassId);
+					filter.GetClassID(out filterClassId);
 					strClassId = filterClassId.ToString();
 					if(strClassId == "6e8d4a20-310c-11d0-b79a-00aa003767a7") //vbis
 						tossedFilters.Push(filter);
@@ -63,7 +64,7 @@ namespace Wellenor.Plugins
 					else if(strClassId == "b87beb7b-8d29-423f-ae4d-6582c10175ac") //Interleave
 						tossedFilters.Push(filter);
 								
-					filtersEnum.Next(1, ref filter, ref fetched);
+					filtersEnum.Next(1, out filter, out fetched);
 				}
 
 				//then remove them from the graph

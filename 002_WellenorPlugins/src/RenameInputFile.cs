@@ -36,14 +36,14 @@ namespace Wellenor.Plugins
             string inPath = (String)Context["InputFile"];
             // Plain text replace, not a regular expression; every occurrence is replaced, e.g.
             // "Tom & Jerry & Co" becomes "Tom And Jerry And Co".
-            string outPath = inPath.Replace(this.MatchExpression, this.ReplaceExpression);
+            string outPath = Path.Combine(Path.GetDirectoryName(inPath), Path.GetFileName(inPath).Replace(this.MatchExpression, this.ReplaceExpression));
             try
             {
                 if (File.Exists(inPath))
                 {
                     // A name without the match text still counts as success, and the context keeps
                     // the old path.
-                    if (inPath.IndexOf(this.MatchExpression) > -1)
+                    if (Path.GetFileName(inPath).IndexOf(this.MatchExpression) > -1)
                     {
                         File.Move(inPath, outPath);
                         // The context is updated only after the move succeeds, so later actions

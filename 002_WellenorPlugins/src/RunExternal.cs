@@ -113,10 +113,10 @@ namespace Wellenor.Plugins
         }
         public override void Process()
         {
-            InternalProcess(null);
+            InternalProcess(false);
         }
 
-        protected void InternalProcess(AsyncProcess ap)
+        protected void InternalProcess(bool noRead)
         {
             try
             {
@@ -131,9 +131,8 @@ namespace Wellenor.Plugins
 
                 lows.Info("Run {0} {1}", this.ProcessName, this.ArgumentsContext);
 
-                if (ap == null)
-                    ap = new AsyncProcess(this.ProcessName, this.ArgumentsContext);
-                
+                AsyncProcess ap = new AsyncProcess(this.ProcessName, this.ArgumentsContext);
+                ap.NoRead = noRead;
                 ap.ReadError = ReadError;
                 ap.ProgressChanged += new AProgressChangedEventHandler(ap_ProgressChanged);
                 ap.ProcessComplete += new AProcessCompletedEventHandler(ap_ProcessComplete);
@@ -144,12 +143,9 @@ namespace Wellenor.Plugins
                     ap.DeprioritizeIO = true;
                 }
 
+                _wait = new ManualResetEvent(false);
                 ap.RunAsync();
 
-                // The event is created after RunAsync. If the process completes before this line,
-                // the completion handler finds no event to set, and WaitOne may then never return.
-                _wait = new ManualResetEvent(false);
-                
                 //pause here
                 _wait.WaitOne();
             }

@@ -19,14 +19,11 @@ namespace Wellenor.Plugins
         }
 
         /// <summary>
-        /// Same as the base run, but NoRead is set before the process is handed over, so its output
-        /// is not read.
+        /// Same as the base run, but the process's output is not read.
         /// </summary>
         public override void Process()
         {
-            AsyncProcess process = new AsyncProcess(this.ProcessName, this.ArgumentsContext);
-            process.NoRead = true;
-            InternalProcess(process);
+            InternalProcess(true);
         }
     }
 }

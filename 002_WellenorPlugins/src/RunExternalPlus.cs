@@ -41,33 +41,41 @@ namespace Wellenor.Plugins
 
         /// <summary>
         /// Text comparisons ignore case. LessThan and GreaterThan parse both sides as Int64, and
-        /// non-numeric text throws inside the handler before the wait is set.
+        /// non-numeric text fails the action.
         /// </summary>
         protected override void ap_ProcessComplete(object sender, AProcessCompletedEventArgs e)
         {
             string Result = e.Result.ToString();
             lows.Info(Result);
-            if (e.Error != null)
+            try
             {
-                lows.Info(e.Error.Message);
+                if (e.Error != null)
+                {
+                    lows.Info(e.Error.Message);
+                    Success = false;
+                }
+                else if (Condition == CompareCondition.Equal && Result.ToLower() == ValueToTest.ToLower())
+                    Success = true;
+                else if (Condition == CompareCondition.Contains && Result.ToLower().IndexOf(ValueToTest.ToLower()) > -1)
+                    Success = true;
+                else if (Condition == CompareCondition.NotEqual && Result.ToLower() != ValueToTest.ToLower())
+                    Success = true;
+                else if (Condition == CompareCondition.DoesNotContain && Result.ToLower().IndexOf(ValueToTest.ToLower()) < 0)
+                    Success = true;
+                else if (Condition == CompareCondition.LessThan && Convert.ToInt64(Result) <Convert.ToInt64(ValueToTest))
+                    Success = true;
+                else if (Condition == CompareCondition.GreaterThan && Convert.ToInt64(Result) > Convert.ToInt64(ValueToTest))
+                    Success = true;
+                else if (Condition == CompareCondition.RegexIsMatch && Regex.IsMatch(Result, ValueToTest, RegexOptions.IgnoreCase))
+                    Success = true;
+                else
+                    Success = false;
+            }
+            catch (Exception ex)
+            {
+                lows.Info(ex.Message);
                 Success = false;
             }
-            else if (Condition == CompareCondition.Equals && Result.ToLower() == ValueToTest.ToLower())
-                Success = true;
-            else if (Condition == CompareCondition.Like && Result.ToLower().IndexOf(ValueToTest.ToLower()) > -1)
-                Success = true;
-            else if (Condition == CompareCondition.NotEquals && Result.ToLower() != ValueToTest.ToLower())
-                Success = true;
-            else if (Condition == CompareCondition.NotLike && Result.ToLower().IndexOf(ValueToTest.ToLower()) < 0)
-                Success = true;
-            else if (Condition == CompareCondition.LessThan && Convert.ToInt64(Result) <Convert.ToInt64(ValueToTest))
-                Success = true;
-            else if (Condition == CompareCondition.GreaterThan && Convert.ToInt64(Result) > Convert.ToInt64(ValueToTest))
-                Success = true;
-            else if (Condition == CompareCondition.RegEx && Regex.IsMatch(Result, ValueToTest, RegexOptions.IgnoreCase))
-                Success = true;
-            else
-                Success = false;
             // The waiting thread must be released on every path, or Process blocks forever.
             if (_wait != null)
                 _wait.Set();

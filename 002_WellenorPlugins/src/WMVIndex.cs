@@ -69,6 +69,10 @@ namespace Wellenor.Plugins
                     this.Success = cb.Success;
                 }
             }
+            catch (Exception ex)
+            {
+                lows.Info(ex.Message);
+            }
             finally
             {
                 if (this.mr != null)

@@ -100,15 +100,16 @@ namespace Wellenor.Plugins
 
                 // 'Movie'
                 MetadataItem item1 = new MetadataItem("WM/MediaClassPrimaryID", new Guid("DB9830BD-3AB3-4FAB-8A37-1A995F7FF74B"), MetadataItemType.GUID);
-                // These entries are added on top of the incoming items and are written to the file
-                // together with them.
-                metadata.Add("WM/MediaClassPrimaryID", item1);
+                // These entries are set on top of the incoming items, in a copy that leaves the
+                // Context's table as it was, and are written to the file together with them.
+                metadata = new Hashtable(metadata);
+                metadata["WM/MediaClassPrimaryID"] = item1;
 
                 // SubClassID::'Movie'
                 MetadataItem item2 = new MetadataItem("WM/MediaClassSecondaryID", new Guid("BA7F258A-62F7-47A9-B21F-4651C42A000E"), MetadataItemType.GUID);
-                metadata.Add("WM/MediaClassSecondaryID", item2);
+                metadata["WM/MediaClassSecondaryID"] = item2;
 
-                metadata.Add("WM/WMRVContentProtected", new MetadataItem("WM/WMRVContentProtected", false, MetadataItemType.BOOL));
+                metadata["WM/WMRVContentProtected"] = new MetadataItem("WM/WMRVContentProtected", false, MetadataItemType.BOOL);
 
                 // Files that pass the DVR-MS check or end in ".wmv" go through the ASF editor. The
                 // extension comparison is case-sensitive, so ".WMV" is rejected.

@@ -260,7 +260,9 @@ namespace Wellenor.Plugins
                         }
                     }
                 }
-                this.Success = true;
+                // Without metadata the step has failed above, though the file is written.
+                if (Context["MetaData"] != null)
+                    this.Success = true;
             }
             catch (Exception ex)
             {

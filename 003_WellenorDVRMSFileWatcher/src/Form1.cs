@@ -41,6 +41,9 @@ namespace Wellenor.DVRMSFileWatcher
                 {
                     components.Dispose();
                 }
+                // Mono's NotifyIcon(IContainer) does not join the container: without this its
+                // finalizer removes the tray icon after the display is gone, and the exit fails.
+                notifyIcon1.Dispose();
             }
             base.Dispose( disposing );
         }

@@ -40,7 +40,7 @@ namespace Wellenor.DVRMSToolbox {
 				}
 
 			
-				if (!cmdLine.Value(ref sWorkingDir , "/wd=") )
+				if (!cmdLine.Value(out sWorkingDir , "/wd=") )
 				{
 					// Paths given by other parameters without a directory are resolved against
 					// this working directory.
@@ -59,7 +59,7 @@ namespace Wellenor.DVRMSToolbox {
 				lows.DirectoryExists(sWorkingDir, "Working directory /wd");
 				// Without /od the output files land beside the inputs, named with the "_tooled"
 				// suffix.
-				if (!cmdLine.Value(ref sOutputDir , "/od="))
+				if (!cmdLine.Value(out sOutputDir , "/od="))
 				{
 					sOutputDir = sProcessingDir;
 				}
@@ -68,8 +68,8 @@ namespace Wellenor.DVRMSToolbox {
 					lows.DirectoryExists(sOutputDir, "Output Directory (/od) must be specified.");
 				}
 
-				ps = Settings.GetProfiles();
-				cps = Settings.GetConditions();
+				ps = lows.GetProfiles();
+				cps = lows.GetConditions();
 
 				// The processed-files list lives beside the program, not in the working directory,
 				// so it is shared by every run whatever /pd is.
@@ -89,7 +89,7 @@ namespace Wellenor.DVRMSToolbox {
 				{
 					// /p takes the numeric value of ProcessPriorityClass, for example 64 for Idle
 					// or 128 for High; a value that is not a number throws and ends the run.
-					prio = (ProcessPriorityClass)Convert.ToInt16(sPriority);
+					prio = (ProcessPriorityClass)Convert.ToInt32(sPriority);
 				}
 				else
 				{
@@ -124,7 +124,7 @@ namespace Wellenor.DVRMSToolbox {
 					{
 						// we need to pass some reference to the 
 						// file name for various conditions.
-						Hashtable mt = lows.GetMetaTags(fN);
+						Hashtable mt = lows.GetMetaTags(fN, MediaInfoDetail.FileInfo);
 						bool bOk = false;
 
 
@@ -135,13 +135,14 @@ namespace Wellenor.DVRMSToolbox {
 
 							// Conditions are tried in order and only the first match runs; later
 							// conditions are never tested for that file.
-							if (lows.TestConditions(mt , cd.CC))
+							if (lows.TestConditions(mt , cd.CC, cd.Operator))
 							{
 								lows.Info(string.Format("\"{0}\" is a match.",cd.Description));
 
 								Hashtable pt = new Hashtable();
 
 								pt["Debug"] =  cmdLine.Exists("/debug");
+								pt["HideProgress"] = cmdLine.Exists("/hideprogress");
 								
 								// optional params
 								pt["Graph"] = lows.StandardFileProperty(cmdLine, "/gf=" , sWorkingDir);
@@ -149,7 +150,7 @@ namespace Wellenor.DVRMSToolbox {
 
 								pt["Dump"] = dumpPath;
 								pt["WorkingDirectory"] = sWorkingDir;
-								pt["OutputFile"] = Path.Combine (sOutputDir, BaseAction.AppendToFileName(fN , "_tooled"));
+								pt["OutputFile"] = Path.Combine (sOutputDir, BaseAction.AppendToFileName(fN , "_tooled", false));
 								pt["InputFile"] = fN;
 								pt["MetaData"] = mt;
 	

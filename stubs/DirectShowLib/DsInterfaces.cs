@@ -220,5 +220,23 @@ namespace DirectShowLib
     {
         [PreserveSig]
         int GetCapabilities(out AMSeekingSeekingCapabilities pCapabilities);
+        [PreserveSig]
+        int CheckCapabilities([In, Out] ref AMSeekingSeekingCapabilities pCapabilities);
+        [PreserveSig]
+        int IsFormatSupported([In, MarshalAs(UnmanagedType.LPStruct)] Guid pFormat);
+        [PreserveSig]
+        int QueryPreferredFormat(out Guid pFormat);
+        [PreserveSig]
+        int GetTimeFormat(out Guid pFormat);
+        [PreserveSig]
+        int IsUsingTimeFormat([In, MarshalAs(UnmanagedType.LPStruct)] Guid pFormat);
+        [PreserveSig]
+        int SetTimeFormat([In, MarshalAs(UnmanagedType.LPStruct)] Guid pFormat);
+        [PreserveSig]
+        int GetDuration(out long pDuration);
+        [PreserveSig]
+        int GetStopPosition(out long pStop);
+        [PreserveSig]
+        int GetCurrentPosition(out long pCurrent);
     }
 }

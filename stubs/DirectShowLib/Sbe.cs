@@ -17,6 +17,12 @@ namespace DirectShowLib.SBE
     {
     }
 
+    /// <summary>CLSID_StreamBufferComposeRecording, which joins parts of recordings into one.</summary>
+    [ComImport, Guid("d682c4ba-a90a-42fe-b9e1-03109849c423")]
+    public class StreamBufferComposeRecording
+    {
+    }
+
     /// <summary>RECORD_CONTENT / RECORD_REFERENCE of IStreamBufferSink.CreateRecorder.</summary>
     public enum RecordingType
     {
@@ -32,6 +38,24 @@ namespace DirectShowLib.SBE
         [PreserveSig]
         int CreateRecorder([In, MarshalAs(UnmanagedType.LPWStr)] string pszFilename, [In] RecordingType dwRecordType,
             [MarshalAs(UnmanagedType.IUnknown)] out object pRecordingIUnknown);
+    }
+
+    /// <summary>Times are in 100-nanosecond units; GetCurrentLength gives the seconds written so far.</summary>
+    [ComImport, Guid("9e259a9b-8815-42ae-b09f-221970b154fd"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    public interface IStreamBufferRecComp
+    {
+        [PreserveSig]
+        int Initialize([In, MarshalAs(UnmanagedType.LPWStr)] string pszTargetFilename, [In, MarshalAs(UnmanagedType.LPWStr)] string pszSBRecProfileRef);
+        [PreserveSig]
+        int Append([In, MarshalAs(UnmanagedType.LPWStr)] string pszSBRecording);
+        [PreserveSig]
+        int AppendEx([In, MarshalAs(UnmanagedType.LPWStr)] string pszSBRecording, [In] long rtStart, [In] long rtStop);
+        [PreserveSig]
+        int GetCurrentLength(out int pcSeconds);
+        [PreserveSig]
+        int Close();
+        [PreserveSig]
+        int Cancel();
     }
 
     [ComImport, Guid("9ce50f2d-6ba7-40fb-a034-50b1a674ec78"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
