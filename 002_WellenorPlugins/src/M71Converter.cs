@@ -1,13 +1,9 @@
 using System;
 using System.IO;
-using Toub.MediaCenter.Dvrms.Metadata;
-using Toub.MediaCenter.Dvrms.Conversion; 
 using System.Collections;
 using System.Runtime.InteropServices;
-using Toub.MediaCenter.Dvrms.Utilities;
 using Wellenor.Common;
 using DShowNET;
-using Toub.MediaCenter.Dvrms;
 
 namespace Wellenor.Plugins
 {
