@@ -24,27 +24,6 @@ namespace Wellenor.Tests
             Directory.Delete(_dir, true);
         }
 
-        private static void SaveCondition(string name, int ordinal, string profile, bool continueOnMatch, CompareOperator op, params Condition[] conditions)
-        {
-            ConditionDefinition cd = new ConditionDefinition();
-            cd.Name = name;
-            cd.Description = name;
-            cd.Ordinal = ordinal;
-            cd.ProfileName = profile;
-            cd.ContinueOnMatch = continueOnMatch;
-            cd.Operator = op;
-            foreach (Condition c in conditions)
-                cd.CC.Add(c);
-            lows.SaveConditionProfile(cd);
-        }
-
-        private static void SaveProfile(string name)
-        {
-            ActionCollection ac = new ActionCollection();
-            ac.Name = name;
-            lows.SaveProfile(ac);
-        }
-
         private string RecordingWithSidecar(string myText)
         {
             string mpg = TestUtil.MakeMedia(Path.Combine(_dir, "show.mpg"), "mpg");
@@ -69,11 +48,11 @@ namespace Wellenor.Tests
         public void ConditionsAreTestedInOrderAndTheMatchRunsItsProfile()
         {
             RecordingWithSidecar("title=Evening News\nTVGenre=News\n");
-            SaveProfile("NewsProfile");
-            SaveProfile("MovieProfile");
-            SaveCondition("Movies", 1, "MovieProfile", false, CompareOperator.And, new Condition("WM/Genre", CompareCondition.Equal, "Movie"));
-            SaveCondition("News", 2, "NewsProfile", false, CompareOperator.And, new Condition("Title", CompareCondition.Contains, "news"), new Condition("WM/Genre", CompareCondition.Equal, "news"));
-            SaveCondition("Any", 3, "MovieProfile", false, CompareOperator.Or, new Condition("Title", CompareCondition.RegexIsMatch, ".*"));
+            TestUtil.SaveProfile("NewsProfile");
+            TestUtil.SaveProfile("MovieProfile");
+            TestUtil.SaveCondition("Movies", 1, "MovieProfile", false, CompareOperator.And, new Condition("WM/Genre", CompareCondition.Equal, "Movie"));
+            TestUtil.SaveCondition("News", 2, "NewsProfile", false, CompareOperator.And, new Condition("Title", CompareCondition.Contains, "news"), new Condition("WM/Genre", CompareCondition.Equal, "news"));
+            TestUtil.SaveCondition("Any", 3, "MovieProfile", false, CompareOperator.Or, new Condition("Title", CompareCondition.RegexIsMatch, ".*"));
 
             string output = TestUtil.Run("DVRMStoMPEG.exe", string.Format("/wd=\"{0}\" /if=show.mpg", _dir));
 
@@ -88,8 +67,8 @@ namespace Wellenor.Tests
         public void NoMatchingConditionLoadsNoProfile()
         {
             string mpg = RecordingWithSidecar("title=Film\n");
-            SaveProfile("NewsProfile");
-            SaveCondition("News", 1, "NewsProfile", false, CompareOperator.And, new Condition("Title", CompareCondition.Equal, "News"));
+            TestUtil.SaveProfile("NewsProfile");
+            TestUtil.SaveCondition("News", 1, "NewsProfile", false, CompareOperator.And, new Condition("Title", CompareCondition.Equal, "News"));
 
             string output = TestUtil.Run("DVRMStoMPEG.exe", "/if=\"" + mpg + "\"");
 
@@ -103,8 +82,8 @@ namespace Wellenor.Tests
         public void ActSkipsTheConditionsAndAnUnknownNameIsReported()
         {
             string mpg = RecordingWithSidecar(null);
-            SaveProfile("Chosen");
-            SaveCondition("Never", 1, "Chosen", false, CompareOperator.And, new Condition("Title", CompareCondition.Equal, "x"));
+            TestUtil.SaveProfile("Chosen");
+            TestUtil.SaveCondition("Never", 1, "Chosen", false, CompareOperator.And, new Condition("Title", CompareCondition.Equal, "x"));
 
             string output = TestUtil.Run("DVRMStoMPEG.exe", "/if=\"" + mpg + "\" /act=Chosen");
             Assert.Contains("Run Profile = Chosen", output);
@@ -118,9 +97,9 @@ namespace Wellenor.Tests
         public void DelayProcessingRunsTheDetectionProfileOnceAndPollsUntilMetadataArrives()
         {
             string mpg = RecordingWithSidecar(null);
-            SaveProfile("Detect");
-            SaveProfile("NewsProfile");
-            SaveCondition("News", 1, "NewsProfile", false, CompareOperator.And, new Condition("Title", CompareCondition.Equal, "News"));
+            TestUtil.SaveProfile("Detect");
+            TestUtil.SaveProfile("NewsProfile");
+            TestUtil.SaveCondition("News", 1, "NewsProfile", false, CompareOperator.And, new Condition("Title", CompareCondition.Equal, "News"));
             Settings s = new Settings();
             s.DelayProcessing = ProcessingDelayType.Nothing;
             s.DetectionProfile = "Detect";
@@ -145,7 +124,7 @@ namespace Wellenor.Tests
         public void PriorityAffinityAndStandbyPreventionRunWithoutHarm()
         {
             string mpg = RecordingWithSidecar(null);
-            SaveProfile("Chosen");
+            TestUtil.SaveProfile("Chosen");
             Settings s = new Settings();
             s.PreventStandby = true;
             TestUtil.SaveSettings(s);

@@ -42,19 +42,6 @@ namespace Wellenor.Tests
             return TestUtil.MakeMedia(Path.Combine(_dir, name), "asf");
         }
 
-        // MakeMedia makes 2 seconds; cutting commercials needs a longer recording.
-        private string Recording(string name, int seconds)
-        {
-            string path = Path.Combine(_dir, name);
-            ProcessStartInfo psi = new ProcessStartInfo("ffmpeg", string.Format(
-                "-y -v error -f lavfi -i testsrc=d={0}:s=160x120:r=10 -f lavfi -i sine=d={0} -c:v wmv2 -c:a wmav2 -f asf \"{1}\"", seconds, path));
-            psi.UseShellExecute = false;
-            using (Process p = Process.Start(psi))
-                p.WaitForExit();
-            Assert.True(File.Exists(path), "ffmpeg made no " + path);
-            return path;
-        }
-
         private static void SetAttributes(string file, params MetadataItem[] items)
         {
             Hashtable attributes = new Hashtable();
@@ -217,7 +204,7 @@ namespace Wellenor.Tests
             TestUtil.SaveSettings(settings);
             // A name of its own, as FindCommercials first looks for the list in the shared ComXml.
             string name = "cut" + Guid.NewGuid().ToString("N");
-            string recording = Recording(name + ".dvr-ms", 20);
+            string recording = TestUtil.MakeMedia(Path.Combine(_dir, name + ".dvr-ms"), "asf", "", 20);
             File.WriteAllText(Path.Combine(_dir, name + ".xml"),
                 "<root><commercial start=\"5\" end=\"8\" /><commercial start=\"12\" end=\"15\" /></root>");
             DvrmsCutOutCommercials commercials = new DvrmsCutOutCommercials();

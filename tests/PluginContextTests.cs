@@ -57,34 +57,12 @@ namespace Wellenor.Tests
             return n.Value ?? n.InnerText;
         }
 
-        private static ChangeContextValue SetContext(string source, string find, string replace, string newKey)
-        {
-            ChangeContextValue ccv = new ChangeContextValue();
-            ccv.SourceContext = source;
-            ccv.FindRegex = find;
-            ccv.ReplaceRegex = replace;
-            ccv.CreateNewContext = true;
-            ccv.NewContextName = newKey;
-            return ccv;
-        }
-
-        private static FileOperation FileStep(FileOp op, string contextFile, string destination, int ordinal, bool continueOnFail = false)
-        {
-            FileOperation fo = new FileOperation();
-            fo.WhatOperation = op;
-            fo.ContextFile = contextFile;
-            fo.DestinationPath = destination;
-            fo.Ordinal = ordinal;
-            fo.ContinueOnFail = continueOnFail;
-            return fo;
-        }
-
         [Fact]
         public void ConditionChosenProfileRunsItsStepsInOrdinalOrderOnOneContextAndStopsAtTheFirstFailure()
         {
             string mpg = Recording("title=Evening News\n");
             Directory.CreateDirectory(Path.Combine(_dir, "kept"));
-            ChangeContextValue dest = SetContext("InputFile", @"show\.mpg$", "kept", "Dest");
+            ChangeContextValue dest = TestUtil.SetContext("InputFile", @"show\.mpg$", "kept", "Dest");
             dest.Ordinal = 1;
             DoNothing nothing = new DoNothing();
             nothing.Ordinal = 4;
@@ -97,17 +75,12 @@ namespace Wellenor.Tests
             delete.Ordinal = 7;
             // added out of order: the profile keeps them by Ordinal
             TestUtil.SaveProfile("NewsSteps", delete,
-                FileStep(FileOp.Exists, "Nothing", "", 3, true),
+                TestUtil.FileStep(FileOp.Exists, "Nothing", "", true, 3),
                 rename, dest,
-                FileStep(FileOp.Exists, "Nothing", "", 6),
-                FileStep(FileOp.Copy, "InputFile", "%Dest%", 2),
+                TestUtil.FileStep(FileOp.Exists, "Nothing", "", false, 6),
+                TestUtil.FileStep(FileOp.Copy, "InputFile", "%Dest%", false, 2),
                 nothing);
-            ConditionDefinition cd = new ConditionDefinition();
-            cd.Name = "News";
-            cd.Description = "News";
-            cd.ProfileName = "NewsSteps";
-            cd.CC.Add(new Condition("Title", CompareCondition.Contains, "news"));
-            lows.SaveConditionProfile(cd);
+            TestUtil.SaveCondition("News", 0, "NewsSteps", false, CompareOperator.And, new Condition("Title", CompareCondition.Contains, "news"));
 
             string output = TestUtil.Run("DVRMStoMPEG.exe", "/if=\"" + mpg + "\"");
 
@@ -139,7 +112,7 @@ namespace Wellenor.Tests
             toOutput.ReplaceRegex = "_%Suffix%.xml";
             WriteMetadataXml probe = new WriteMetadataXml();
             probe.OutputFile = "OutputFile";
-            TestUtil.SaveProfile("Change", SetContext("NoSuchKey", "^$", "v2", "Suffix"), toOutput, probe);
+            TestUtil.SaveProfile("Change", TestUtil.SetContext("NoSuchKey", "^$", "v2", "Suffix"), toOutput, probe);
 
             string output = TestUtil.RunProfile("Change", mpg);
 
@@ -153,7 +126,7 @@ namespace Wellenor.Tests
             string mpg = Recording(null);
             DeleteContextValue del = new DeleteContextValue();
             del.DeleteContext = "MetaDataXml";
-            TestUtil.SaveProfile("Forget", SetContext("InputFile", @"\.mpg$", ".named.xml", "MetaDataXml"), del, new WriteMetadataXml());
+            TestUtil.SaveProfile("Forget", TestUtil.SetContext("InputFile", @"\.mpg$", ".named.xml", "MetaDataXml"), del, new WriteMetadataXml());
 
             string output = TestUtil.RunProfile("Forget", mpg);
 
@@ -202,7 +175,7 @@ namespace Wellenor.Tests
             File.WriteAllText(Path.Combine(_dir, "other.my"), "title=New Show\n");
             RefreshMetadata refresh = new RefreshMetadata();
             refresh.SourceContext = "Other";
-            TestUtil.SaveProfile("Refresh", SetContext("InputFile", @"show\.mpg$", "other.mpg", "Other"), refresh, new WriteMetadataXml());
+            TestUtil.SaveProfile("Refresh", TestUtil.SetContext("InputFile", @"show\.mpg$", "other.mpg", "Other"), refresh, new WriteMetadataXml());
 
             string output = TestUtil.RunProfile("Refresh", mpg);
 
@@ -282,12 +255,12 @@ namespace Wellenor.Tests
         {
             Hashtable c = TestUtil.NewContext("/tv/Show.DVR-MS", "/tv/out.mpg", "Title", "News", "Air", "2008-03-14");
             // default regex: dvr-ms ending to wmv, any case; CreateNewContext leaves the target alone
-            ChangeContextValue ccv = SetContext("InputFile", @"([^\\]+)dvr-ms\z", "$1wmv", "Wmv");
+            ChangeContextValue ccv = TestUtil.SetContext("InputFile", @"([^\\]+)dvr-ms\z", "$1wmv", "Wmv");
             Assert.True(TestUtil.RunStep(ccv, c));
             Assert.Equal("/tv/Show.wmv", c["Wmv"]);
             Assert.Equal("/tv/out.mpg", c["OutputFile"]);
             // a missing source is the empty string; a token of a non-string entry stays
-            ccv = SetContext("Missing", "^$", "%Debug%-%Title%-%Wmv%", "Made");
+            ccv = TestUtil.SetContext("Missing", "^$", "%Debug%-%Title%-%Wmv%", "Made");
             Assert.True(TestUtil.RunStep(ccv, c));
             Assert.Equal("%Debug%-%Title%-/tv/Show.wmv", c["Made"]);
 

@@ -43,16 +43,6 @@ namespace Wellenor.Tests
             return path;
         }
 
-        private static FileOperation FileStep(FileOp op, string contextFile, string destination, bool continueOnFail = false)
-        {
-            FileOperation fo = new FileOperation();
-            fo.WhatOperation = op;
-            fo.ContextFile = contextFile;
-            fo.DestinationPath = destination;
-            fo.ContinueOnFail = continueOnFail;
-            return fo;
-        }
-
         private static FileOperationWait WaitStep(FileOp op, string contextFile, string destination)
         {
             FileOperationWait fw = new FileOperationWait();
@@ -61,17 +51,6 @@ namespace Wellenor.Tests
             fw.DestinationPath = destination;
             fw.WaitSeconds = "1";
             return fw;
-        }
-
-        private static ChangeContextValue SetContext(string source, string find, string replace, string newKey)
-        {
-            ChangeContextValue ccv = new ChangeContextValue();
-            ccv.SourceContext = source;
-            ccv.FindRegex = find;
-            ccv.ReplaceRegex = replace;
-            ccv.CreateNewContext = true;
-            ccv.NewContextName = newKey;
-            return ccv;
         }
 
         private static int Count(string output, string text)
@@ -112,14 +91,14 @@ namespace Wellenor.Tests
             string copies = Path.Combine(_dir, "copies");
             Directory.CreateDirectory(copies);
             TestUtil.SaveProfile("Files",
-                SetContext("InputFile", @"show\.mpg$", "copies", "Dest"),
-                SetContext("OutputFile", "(?!)", "", "Orig"),
-                FileStep(FileOp.Copy, "InputFile", "%Dest%"),
-                FileStep(FileOp.Move, "OutputFile", "%Dest%"),
-                FileStep(FileOp.NotExists, "Orig", ""),
-                FileStep(FileOp.Exists, "OutputFile", "%Dest%"),
-                FileStep(FileOp.Delete, "InputFile", ""),
-                FileStep(FileOp.MoveToRecycleBin, "OutputFile", ""));
+                TestUtil.SetContext("InputFile", @"show\.mpg$", "copies", "Dest"),
+                TestUtil.SetContext("OutputFile", "(?!)", "", "Orig"),
+                TestUtil.FileStep(FileOp.Copy, "InputFile", "%Dest%"),
+                TestUtil.FileStep(FileOp.Move, "OutputFile", "%Dest%"),
+                TestUtil.FileStep(FileOp.NotExists, "Orig", ""),
+                TestUtil.FileStep(FileOp.Exists, "OutputFile", "%Dest%"),
+                TestUtil.FileStep(FileOp.Delete, "InputFile", ""),
+                TestUtil.FileStep(FileOp.MoveToRecycleBin, "OutputFile", ""));
 
             string log = TestUtil.RunProfile("Files", mpg, "/of=\"" + output + "\"");
 
@@ -300,8 +279,8 @@ namespace Wellenor.Tests
             last.FindRegex = @"out\.mpg$";
             last.ReplaceRegex = "done.mpg";
             TestUtil.SaveProfile("Mistakes",
-                FileStep(FileOp.Copy, "InputFile", _dir, true),
-                FileStep(FileOp.Copy, "OutputFile", Path.Combine(_dir, "nofolder"), true),
+                TestUtil.FileStep(FileOp.Copy, "InputFile", _dir, true),
+                TestUtil.FileStep(FileOp.Copy, "OutputFile", Path.Combine(_dir, "nofolder"), true),
                 byTitle, cleanup, last);
 
             string log = TestUtil.RunProfile("Mistakes", missing, "/of=\"" + output + "\"");
@@ -326,14 +305,14 @@ namespace Wellenor.Tests
             Hashtable c = TestUtil.NewContext(file, Path.Combine(_dir, "gone.mpg"));
             string log;
             // Move, like Copy, needs the folder; an unknown %key% stays and names no folder
-            Assert.False(TestUtil.RunStep(FileStep(FileOp.Move, "InputFile", Path.Combine(_dir, "none")), c, out log));
+            Assert.False(TestUtil.RunStep(TestUtil.FileStep(FileOp.Move, "InputFile", Path.Combine(_dir, "none")), c, out log));
             Assert.Contains(Path.Combine(_dir, "none") + " does not exist", log);
-            Assert.False(TestUtil.RunStep(FileStep(FileOp.Copy, "InputFile", Path.Combine(_dir, "%Nope%")), c));
+            Assert.False(TestUtil.RunStep(TestUtil.FileStep(FileOp.Copy, "InputFile", Path.Combine(_dir, "%Nope%")), c));
             Assert.True(File.Exists(file));
             Assert.Equal(file, c["InputFile"]);
             // a missing file: Exists fails, NotExists succeeds
-            Assert.False(TestUtil.RunStep(FileStep(FileOp.Exists, "OutputFile", _dir), c));
-            Assert.True(TestUtil.RunStep(FileStep(FileOp.NotExists, "OutputFile", _dir), c));
+            Assert.False(TestUtil.RunStep(TestUtil.FileStep(FileOp.Exists, "OutputFile", _dir), c));
+            Assert.True(TestUtil.RunStep(TestUtil.FileStep(FileOp.NotExists, "OutputFile", _dir), c));
         }
 
         [Fact]

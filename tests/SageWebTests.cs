@@ -126,13 +126,7 @@ namespace Wellenor.Tests
             Keep("show.mpg", "Film");
             TestUtil.SaveSettings(StartSage());
             TestUtil.SaveProfile("SageShow", new DoNothing());
-            ConditionDefinition cd = new ConditionDefinition();
-            cd.Name = cd.Description = "Channel7";
-            cd.Ordinal = 1;
-            cd.ProfileName = "SageShow";
-            cd.Operator = CompareOperator.And;
-            cd.CC.Add(new Condition("channelId", CompareCondition.Equal, "7"));
-            lows.SaveConditionProfile(cd);
+            TestUtil.SaveCondition("Channel7", 1, "SageShow", false, CompareOperator.And, new Condition("channelId", CompareCondition.Equal, "7"));
 
             string output = TestUtil.Run("DVRMStoMPEG.exe", "/if=\"" + _mpg + "\"");
 

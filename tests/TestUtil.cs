@@ -6,6 +6,7 @@ using System.IO;
 using System.Reflection;
 using DirectShowLib.SBE;
 using Wellenor.Common;
+using Wellenor.Plugins;
 using Xunit;
 
 // The tests share the install folder (tests/bin: settings.grd, Profiles), so they run one at a time.
@@ -61,16 +62,55 @@ namespace Wellenor.Tests
         /// <summary>
         /// Makes a short media file with ffmpeg: "asf" (what a .dvr-ms is) or "mpg".
         /// </summary>
-        public static string MakeMedia(string path, string kind, string ffmpegMetadata = "")
+        public static string MakeMedia(string path, string kind, string ffmpegMetadata = "", int seconds = 2)
         {
             string codecs = kind == "asf" ? "-c:v wmv2 -c:a wmav2 -f asf" : "-c:v mpeg2video -c:a mp2 -f vob";
             ProcessStartInfo psi = new ProcessStartInfo("ffmpeg", string.Format(
-                "-y -v error -f lavfi -i testsrc=d=2:s=320x240:r=25 -f lavfi -i sine=d=2 {0} {1} \"{2}\"", ffmpegMetadata, codecs, path));
+                "-y -v error -f lavfi -i testsrc=d={3}:s=320x240:r=25 -f lavfi -i sine=d={3} {0} {1} \"{2}\"", ffmpegMetadata, codecs, path, seconds));
             psi.UseShellExecute = false;
             using (Process p = Process.Start(psi))
                 p.WaitForExit();
             Assert.True(File.Exists(path), "ffmpeg made no " + path);
             return path;
+        }
+
+        public static void SaveCondition(string name, int ordinal, string profile, bool continueOnMatch, CompareOperator op, params Condition[] conditions)
+        {
+            ConditionDefinition cd = new ConditionDefinition();
+            cd.Name = name;
+            cd.Description = name;
+            cd.Ordinal = ordinal;
+            cd.ProfileName = profile;
+            cd.ContinueOnMatch = continueOnMatch;
+            cd.Operator = op;
+            foreach (Condition c in conditions)
+                cd.CC.Add(c);
+            lows.SaveConditionProfile(cd);
+        }
+
+        /// <summary>
+        /// A ChangeContextValue step that puts the source value, with find replaced, under newKey.
+        /// </summary>
+        public static ChangeContextValue SetContext(string source, string find, string replace, string newKey)
+        {
+            ChangeContextValue ccv = new ChangeContextValue();
+            ccv.SourceContext = source;
+            ccv.FindRegex = find;
+            ccv.ReplaceRegex = replace;
+            ccv.CreateNewContext = true;
+            ccv.NewContextName = newKey;
+            return ccv;
+        }
+
+        public static FileOperation FileStep(FileOp op, string contextFile, string destination, bool continueOnFail = false, int ordinal = 0)
+        {
+            FileOperation fo = new FileOperation();
+            fo.WhatOperation = op;
+            fo.ContextFile = contextFile;
+            fo.DestinationPath = destination;
+            fo.ContinueOnFail = continueOnFail;
+            fo.Ordinal = ordinal;
+            return fo;
         }
 
         /// <summary>

@@ -43,14 +43,7 @@ namespace Wellenor.Tests
 
         private static void SaveCondition(string name, int ordinal, string profile, string titleContains)
         {
-            ConditionDefinition cd = new ConditionDefinition();
-            cd.Name = name;
-            cd.Description = name;
-            cd.Ordinal = ordinal;
-            cd.ProfileName = profile;
-            cd.Operator = CompareOperator.And;
-            cd.CC.Add(new Condition("Title", CompareCondition.Contains, titleContains));
-            lows.SaveConditionProfile(cd);
+            TestUtil.SaveCondition(name, ordinal, profile, false, CompareOperator.And, new Condition("Title", CompareCondition.Contains, titleContains));
         }
 
         /// <summary>

@@ -8,7 +8,7 @@ namespace Wellenor.Common
     /// ulong, Guid, byte[] or DateTime) and its attribute type.
     /// </summary>
     [Serializable]
-    public class MetadataItem : ICloneable
+    public class MetadataItem
     {
         private string _name;
         private object _value;
@@ -35,11 +35,6 @@ namespace Wellenor.Common
         public MetadataItemType Type
         {
             get { return _type; }
-        }
-
-        public object Clone()
-        {
-            return new MetadataItem(_name, _value, _type);
         }
 
         public override string ToString()

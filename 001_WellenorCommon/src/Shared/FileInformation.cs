@@ -6,41 +6,10 @@ using System.Runtime.InteropServices;
 using System.Text;
 using DirectShowLib;
 using DirectShowLib.SBE;
+using Wellenor.Common;
 
 namespace babgVant.DvrmsToolbox.Shared
 {
-    /// <summary>
-    /// A named detail of a stream that is neither audio nor video (e.g. Language, Format).
-    /// </summary>
-    public class OtherStreamInfo
-    {
-        private string _name;
-        private object _value;
-        private MetadataItemType _type;
-
-        public OtherStreamInfo(string name, object value, MetadataItemType type)
-        {
-            _name = name;
-            _value = value;
-            _type = type;
-        }
-
-        public string Name
-        {
-            get { return _name; }
-        }
-
-        public object Value
-        {
-            get { return _value; }
-        }
-
-        public MetadataItemType Type
-        {
-            get { return _type; }
-        }
-    }
-
     /// <summary>
     /// One stream of a media file: its DirectShow major type (Audio, Video, or Stream for the
     /// container), its sub type, a readable format name, and the audio or video format.
@@ -52,7 +21,7 @@ namespace babgVant.DvrmsToolbox.Shared
         private string _simpleType;
         private WaveFormatEx _audioInfo;
         private VideoInfoHeader2 _videoInfo;
-        private List<OtherStreamInfo> _otherInfo = new List<OtherStreamInfo>();
+        private List<MetadataItem> _otherInfo = new List<MetadataItem>();
 
         public StreamInfo(Guid mediaType, Guid subType, string simpleType)
         {
@@ -90,7 +59,8 @@ namespace babgVant.DvrmsToolbox.Shared
             set { _videoInfo = value; }
         }
 
-        public List<OtherStreamInfo> OtherInfo
+        /// <summary>Details of a stream that is neither audio nor video (e.g. Language, Format).</summary>
+        public List<MetadataItem> OtherInfo
         {
             get { return _otherInfo; }
         }
@@ -314,10 +284,10 @@ namespace babgVant.DvrmsToolbox.Shared
             else
             {
                 si = new StreamInfo(kind == StreamText ? MediaTypeText : Guid.Empty, Guid.Empty, format);
-                si.OtherInfo.Add(new OtherStreamInfo("Format", format, MetadataItemType.String));
+                si.OtherInfo.Add(new MetadataItem("Format", format, MetadataItemType.String));
                 string language = Get(handle, kind, number, "Language");
                 if (language.Length > 0)
-                    si.OtherInfo.Add(new OtherStreamInfo("Language", language, MetadataItemType.String));
+                    si.OtherInfo.Add(new MetadataItem("Language", language, MetadataItemType.String));
             }
             return si;
         }
