@@ -246,10 +246,12 @@ namespace Wellenor.Tests
         }
 
         [Fact]
-        public void MencoderEncodesWithOneProfileAndWithTwoPassesSkippingTheEdl()
+        public void MencoderEncodesWithOneProfileAndWithTwoPassesSkippingTheEdlOfADvrms()
         {
             string mpg = Path.Combine(_dir, "show.mpg");
+            string dvrms = Path.Combine(_dir, "show.dvr-ms");
             Ffmpeg("-f lavfi -i testsrc=d=10:s=320x240:r=25 -f lavfi -i sine=d=10 -c:v mpeg2video -c:a mp2 -f vob \"" + mpg + "\"");
+            Ffmpeg("-f lavfi -i testsrc=d=10:s=320x240:r=25 -f lavfi -i sine=d=10 -c:v mpeg2video -c:a mp2 -f asf \"" + dvrms + "\"");
             File.WriteAllText(Path.Combine(_dir, "show.edl"), "2.0 6.0 0\n");
             Mencoder one = new Mencoder();
             one.FirstProfile = "Xvid AVI";
@@ -270,7 +272,7 @@ namespace Wellenor.Tests
             Assert.InRange(Duration(Path.Combine(_dir, "one.avi")), 9.5, 10.5);
             Assert.DoesNotContain("-edl", output);
 
-            output += TestUtil.RunProfile("Two", mpg, "/of=\"" + Path.Combine(_dir, "two.mpg") + "\"");
+            output += TestUtil.RunProfile("Two", dvrms, "/of=\"" + Path.Combine(_dir, "two.mpg") + "\"");
             Assert.Contains("-profile \"xvid-pass2\"", output);
             Assert.Contains("-edl \"" + Path.Combine(_dir, "show.edl") + "\"", output);
             Assert.Contains("width=320", Probe(Path.Combine(_dir, "two.avi"), "stream=width"));

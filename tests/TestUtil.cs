@@ -223,7 +223,7 @@ namespace Wellenor.Tests
         /// <summary>
         /// The README's step for the programs that actions start, done for the tests' install
         /// folder: links under Applications to Debian's ffmpeg and to the launchers of
-        /// stubs/applications (mencoder, comskip), and the ComXml folder.
+        /// stubs/applications (mencoder, comskip), and the ComXml and Temp folders.
         /// </summary>
         public static void LinkApplications()
         {
@@ -244,6 +244,7 @@ namespace Wellenor.Tests
                     p.WaitForExit();
             }
             Directory.CreateDirectory(Path.Combine(InstallDir, "ComXml"));
+            Directory.CreateDirectory(Path.Combine(InstallDir, "Temp"));
         }
 
         public static void SaveSettings(Settings s)
