@@ -21,7 +21,7 @@ namespace Wellenor.Tests
             if (Context.Contains("Fail"))
                 throw new InvalidOperationException("asked to fail");
             Context["Ran"] = Note;
-            Success = true;
+            Success = !Context.Contains("Unfinished");
         }
     }
 
@@ -169,6 +169,11 @@ namespace Wellenor.Tests
             runner.Run();
             Assert.Null(seen.Error);
             Assert.Equal("note", ((Hashtable)seen.Result)["Ran"]);
+
+            // returned without setting Success: a failure too
+            act.Context["Unfinished"] = true;
+            runner.Run();
+            Assert.NotNull(seen.Error);
 
             act.Context["Fail"] = true;
             ManualResetEvent done = new ManualResetEvent(false);

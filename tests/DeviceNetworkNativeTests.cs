@@ -83,6 +83,13 @@ namespace Wellenor.Tests
             Assert.Contains("Could not connect to PPC", output);
             Assert.Contains("Action did not complete successfully", output);
             Assert.True(watch.Elapsed < TimeSpan.FromSeconds(8), "the connection timeout of 1 s took " + watch.Elapsed);
+
+            // The device has no storage card: the file cannot be made there.
+            Environment.SetEnvironmentVariable("RAPI_DEVICE_DIR", device);
+            Directory.Delete(Path.Combine(device, "Storage Card"));
+            output = TestUtil.RunProfile("ToPPC", src);
+            Assert.Contains("Action did not complete successfully", output);
+            Assert.DoesNotContain("Copy Complete", output);
         }
 
         private static UdpClient ListenUdp(out int port)

@@ -41,6 +41,7 @@ namespace Wellenor.Tests
             Assert.True((ulong)Value(tags, "Duration") > 10000000UL);
             Assert.Equal(true, Value(tags, "IsSBEFile"));
             Assert.Equal(".dvr-ms", Value(tags, "FileExt"));
+            Assert.Equal(file, Value(tags, "FileName"));
         }
 
         [Fact]
@@ -78,6 +79,23 @@ namespace Wellenor.Tests
             Assert.Equal(36000000000L, Value(tags, "Duration"));
             Assert.Equal(true, Value(tags, "isHDTV"));
             Assert.Equal("7", Value(tags, "channelId"));
+        }
+
+        [Fact]
+        public void TheSageRecordingsPathIsOnlyForTheServer()
+        {
+            string file = TestUtil.MakeMedia(Path.Combine(_dir, "show.mpg"), "mpg");
+            Settings s = new Settings();
+            s.UseSage = true;
+            s.UseSageWebserver = true;
+            s.SageServer = "http://127.0.0.1:1"; // no server answers there
+            s.SageRecPath = @"D:\TV";
+            TestUtil.SaveSettings(s);
+
+            Hashtable tags = lows.GetMetaTags(file, MediaInfoDetail.FileInfo | MediaInfoDetail.MediaInfo);
+
+            Assert.Equal(file, Value(tags, "FileName"));
+            Assert.Equal("MPEG Video", Value(tags, "VideoType"));
         }
 
         [Fact]

@@ -20,7 +20,7 @@ namespace Wellenor.Common
         /// Writes a key to an INI-style file in kernel32, creating the section or file if needed.
         /// </summary>
         [DllImport("kernel32")]
-        public static extern long WritePrivateProfileString(string section,
+        public static extern int WritePrivateProfileString(string section,
         string key, string val, string filePath);
 
     }

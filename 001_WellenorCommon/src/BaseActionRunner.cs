@@ -38,7 +38,8 @@ namespace Wellenor.Common
             try
             {
                 _action.Process();
-                OnConversionComplete(null, _action.Context);
+                // A step that returns without setting Success has failed, so listeners get an error.
+                OnConversionComplete(_action.Success ? null : new Exception("The action did not complete successfully"), _action.Context);
                 return _action.Context;
             }
             catch (Exception err)

@@ -296,7 +296,8 @@ namespace Wellenor.Common
 
         /// <summary>
         /// Prints sItem indented by iItemColumn, then sValue from iValueColumn, wrapped at word
-        /// boundaries. With columns 2 and 21, each chunk holds up to 57 characters (78 - 21).
+        /// boundaries. With columns 2 and 21, each chunk holds up to 57 characters (78 - 21); a
+        /// word longer than that is cut at the chunk's width.
         /// </summary>
         public static void OutputHelpLine(string sItem, int iItemColumn, string sValue, int iValueColumn)
         {
@@ -319,6 +320,8 @@ namespace Wellenor.Common
             {
                 // Searches backward from index iCharCount + 1 for the last space to split at.
                 iCurrentLength = sValue.LastIndexOf(" ", iCharCount + 1);
+                if (iCurrentLength < 0)
+                    iCurrentLength = iCharCount;
                 string sSnipIt = sValue.Substring(0, iCurrentLength).Trim();
                 sValue = sValue.Substring(iCurrentLength).Trim();
                 if (sSnipIt.Length > 0)

@@ -108,6 +108,8 @@ namespace Wellenor.Common
 				perpst.Save(stream,true); 
 				// The storage is opened transacted, so nothing reaches the file until this commit.
 				storage.Commit(0); 
+				Marshal.ReleaseComObject(stream);
+				Marshal.ReleaseComObject(storage);
 			}
 			catch(Exception ex)
 			{
@@ -207,10 +209,8 @@ namespace Wellenor.Common
 			bool bGRFFile = false;
 			if (m_GraphFile.Length > 0)
 			{
-				// True only when the name ends in ".grf", in any case. For "a.grf", 11 - 4 = 7 is
-				// the index where ".grf" starts. IndexOf returns the first match, so "x.grf.grf"
-				// gives 1, not 5, and is read as XML.
-				bGRFFile = (m_GraphFile.ToLower().IndexOf(".grf") == (m_GraphFile.Length - ".grf".Length));
+				// True only when the name ends in ".grf", in any case.
+				bGRFFile = m_GraphFile.ToLower().EndsWith(".grf");
 				if ( !bGRFFile )
 				{
 					// Any file name not ending in ".grf" is read as XML text, and the text is
@@ -247,9 +247,10 @@ namespace Wellenor.Common
 		/// </summary>
 		internal void RenderEx(string sGraph, bool bGRFFile)
 		{
+			DShowNET.IGraphBuilder  graphBuilder	= null;
 			try
 			{
-				DShowNET.IGraphBuilder  graphBuilder	= CreateGraph();
+				graphBuilder	= CreateGraph();
 				// Only the .grf path sets files here. In the XML path, XGRAddFilter sets them on
 				// each filter as it is added.
 				if (bGRFFile)
@@ -267,6 +268,13 @@ namespace Wellenor.Common
 			catch(Exception ex)
 			{
 				throw new Exception("Failed to render the xml graph",ex);
+			}
+			finally
+			{
+				// Released now, not at garbage collection, so the graph does not keep its filters
+				// and their files open.
+				if (graphBuilder != null)
+					Marshal.ReleaseComObject(graphBuilder);
 			}
 		} // end of Render
 
@@ -488,8 +496,8 @@ namespace Wellenor.Common
 		private void SetGraphInputFile(IGraphBuilder graph)
 		{
 			IBaseFilter filter=null;
-			// The test is on m_GraphFile; when it is empty, no input file is set here.
-			if (m_GraphFile.Length > 0)
+			// With no input file set, the graph's source filter keeps the file name it already had.
+			if (m_InputFile.Length > 0)
 			{	/// XGR created graph
 				IFileSourceFilter fileFilter;
 				if (m_InputFileFilterName.Length == 0)
@@ -697,6 +705,8 @@ namespace Wellenor.Common
 				UCOMIStream stream = storage.OpenStream("ActiveMovieGraph", IntPtr.Zero, STGM.READWRITE | STGM.SHARE_EXCLUSIVE, 0);
 				perpst = (IPersistStream)graph;
 				perpst.Load(stream);
+				Marshal.ReleaseComObject(stream);
+				Marshal.ReleaseComObject(storage);
 				lows.Info("Loaded .grf file");
 			}
 			catch(Exception ex)

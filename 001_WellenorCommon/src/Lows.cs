@@ -458,12 +458,15 @@ namespace Wellenor.Common
                         {
                             Info("Check the webserver for metatdata");
                             string encodedPath = string.Empty;
+                            // The server is asked for the file in its own recordings folder; the
+                            // local path stays for the saved xml, FileName and the media info.
+                            string serverPath = DvrmsPath;
                             if (!string.IsNullOrEmpty(metaDataSettings.SageRecPath))
-                                DvrmsPath = Path.Combine(metaDataSettings.SageRecPath, Path.GetFileName(DvrmsPath));
+                                serverPath = Path.Combine(metaDataSettings.SageRecPath, Path.GetFileName(DvrmsPath));
                             if (metaDataSettings.SageUrlEncodeFilePath)
-                                encodedPath = HttpUtility.UrlEncode(DvrmsPath);
+                                encodedPath = HttpUtility.UrlEncode(serverPath);
                             else
-                                encodedPath = DvrmsPath;
+                                encodedPath = serverPath;
                             string strDvrmsPath = string.Format(metaDataSettings.SageFileQueryUrl, encodedPath);
                             try
                             {
@@ -489,7 +492,7 @@ namespace Wellenor.Common
                                         if (altExt == Path.GetExtension(DvrmsPath))
                                             continue;
                                         Info("Try alternate ext: {0}", altExt);
-                                        string altDvrmsPath = BaseAction.ChangeFileExtension(DvrmsPath, altExt);
+                                        string altDvrmsPath = BaseAction.ChangeFileExtension(serverPath, altExt);
                                         if (metaDataSettings.SageUrlEncodeFilePath)
                                             encodedPath = HttpUtility.UrlEncode(altDvrmsPath);
                                         else
@@ -671,15 +674,13 @@ namespace Wellenor.Common
                             #endregion
                         }
                     }
-                    // The FileInfo and MediaInfo flags are only applied for files that are neither
-                    // .dvr-ms nor .wtv.
-                    if ((miType & MediaInfoDetail.FileInfo) == MediaInfoDetail.FileInfo && !metaTagsList.ContainsKey("FileName"))
-                        metaTagsList.Add("FileName", new MetadataItem("FileName", DvrmsPath, MetadataItemType.String));
-
-                    if ((miType & MediaInfoDetail.MediaInfo) == MediaInfoDetail.MediaInfo)
-                        AddMediaInfo(metaTagsList, DvrmsPath);
-
                 }
+                // The FileInfo and MediaInfo flags apply to every kind of file.
+                if ((miType & MediaInfoDetail.FileInfo) == MediaInfoDetail.FileInfo && !metaTagsList.ContainsKey("FileName"))
+                    metaTagsList.Add("FileName", new MetadataItem("FileName", DvrmsPath, MetadataItemType.String));
+
+                if ((miType & MediaInfoDetail.MediaInfo) == MediaInfoDetail.MediaInfo)
+                    AddMediaInfo(metaTagsList, DvrmsPath);
             }
             catch (Exception ex)
             {

@@ -28,16 +28,16 @@ namespace Wellenor.Common
             public int VideoPTS;
         }
         
-        [DllImport("mpeg2lib.dll", EntryPoint = "?GetMPEG2FrameInfo@@YGXPAUTVideoFrameInfo@@@Z", PreserveSig = false)]
+        [DllImport("mpeg2lib.dll", EntryPoint = "?GetMPEG2FrameInfo@@YGXPAUTVideoFrameInfo@@@Z")]
         static extern private void GetMPEG2FrameInfo(ref TVideoFrameInfo FrameInfo);
         
-        [DllImport("mpeg2lib.dll", EntryPoint = "?GetMPEG2FileInfo@@YGXPAUTVideoFileInfo@@@Z", PreserveSig = false)]
+        [DllImport("mpeg2lib.dll", EntryPoint = "?GetMPEG2FileInfo@@YGXPAUTVideoFileInfo@@@Z")]
         static extern void GetMPEG2FileInfo(ref TVideoFileInfo FileInfo);
         
-        [DllImport("mpeg2lib.dll", EntryPoint = "?OpenMPEG2File@@YGHPAD_J1@Z", PreserveSig = false)]
+        [DllImport("mpeg2lib.dll", EntryPoint = "?OpenMPEG2File@@YGHPAD_J1@Z")]
         static extern int OpenMPEG2File(string MPEGFile, long Offset, long Size);
         
-        [DllImport("mpeg2lib.dll", EntryPoint = "?CloseMPEG2File@@YGXXZ", PreserveSig = false)]
+        [DllImport("mpeg2lib.dll", EntryPoint = "?CloseMPEG2File@@YGXXZ")]
         static extern void CloseMPEG2File();
 
         private TVideoFrameInfo m_TVideoFrameInfo;

@@ -133,7 +133,8 @@ namespace Wellenor.Plugins
 
         /// <summary>
         /// Returns false without raising Complete when the desktop file is missing; connection
-        /// failures raise Complete with an error.
+        /// failures and a device file that cannot be created or written raise Complete with an
+        /// error.
         /// </summary>
         public bool copyFileToPDA(string deskTopFileName, string PDAFileName)
         {
@@ -182,6 +183,11 @@ namespace Wellenor.Plugins
 
                         // CREATE_ALWAYS overwrites any existing device file of the same name.
                         fileOut = CeCreateFile(PDAFileName, GENERIC_READ | GENERIC_WRITE, 0, 0, CREATE_ALWAYS, FILE_ATTRIBUTE_NORMAL, IntPtr.Zero);
+                        if (fileOut == new IntPtr(INVALID_HANDLE_VALUE))
+                        {
+                            OnComplete(new Exception(String.Format("Could not create {0} on the PPC - {1}", PDAFileName, GetError())), 0);
+                            return false;
+                        }
                         fileRead = new FileStream(deskTopFileName, FileMode.Open, FileAccess.Read);
                         // The cast to int limits the file to under 2 GB.
                         length = (int)fileRead.Length;
@@ -197,7 +203,11 @@ namespace Wellenor.Plugins
                         while (progress < length)
                         {
                             localBuffer = inStream.ReadBytes(sCount);
-                            CeWriteFile(fileOut, localBuffer, sCount, out itemp, 0);
+                            if (!CeWriteFile(fileOut, localBuffer, sCount, out itemp, 0))
+                            {
+                                OnComplete(new Exception(String.Format("Could not write {0} on the PPC - {1}", PDAFileName, GetError())), 0);
+                                return false;
+                            }
                             progress = progress + sCount;
                             // The last chunk is trimmed so total bytes written equal the file
                             // length, e.g. 70,000 bytes goes 32,768, 32,768, then 4,464.

@@ -132,9 +132,9 @@ static int is_key(const char *line, size_t len, const char *key)
 /* BOOL WritePrivateProfileStringA(LPCSTR section, LPCSTR key, LPCSTR value, LPCSTR file):
    sets "key=value" in "[section]" of the INI file, replacing the key's line, or adding it at the
    end of the section, or adding the section at the end of the file (which is made if missing).
-   Lines are written with CRLF, as Windows does. The caller declares the result a 64-bit long. */
-EXPORT int64_t WINAPI WritePrivateProfileStringA(const char *section, const char *key,
-                                                 const char *value, const char *path)
+   Lines are written with CRLF, as Windows does. */
+EXPORT BOOL WINAPI WritePrivateProfileStringA(const char *section, const char *key,
+                                              const char *value, const char *path)
 {
     FILE *f;
     char *text = NULL;
