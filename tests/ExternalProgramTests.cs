@@ -262,8 +262,10 @@ namespace Wellenor.Tests
             two.FirstProfile = "Xvid AVI, 2 passes: 1st pass";
             two.SecondProfile = "Xvid AVI, 2 passes: 2nd pass";
             two.EdlLocation = _dir;
+            string srt = Path.Combine(_dir, "show.srt");
+            File.WriteAllText(srt, "1\n00:00:01,000 --> 00:00:05,000\nHello\n");
             TestUtil.SaveProfile("One", one);
-            TestUtil.SaveProfile("Two", two);
+            TestUtil.SaveProfile("Two", TestUtil.SetContext("InputFile", @"\.dvr-ms$", ".srt", "SRTPath"), two);
 
             string output = TestUtil.RunProfile("One", mpg, "/of=\"" + Path.Combine(_dir, "one.mpg") + "\"");
             string probe = Probe(Path.Combine(_dir, "one.avi"), "stream=codec_name,width");
@@ -274,6 +276,8 @@ namespace Wellenor.Tests
 
             output += TestUtil.RunProfile("Two", dvrms, "/of=\"" + Path.Combine(_dir, "two.mpg") + "\"");
             Assert.Contains("-profile \"xvid-pass2\"", output);
+            // both passes write the output, so both take the subtitles
+            Assert.Equal(2, Regex.Matches(output, "-sub \"" + Regex.Escape(srt) + "\"").Count);
             Assert.Contains("-edl \"" + Path.Combine(_dir, "show.edl") + "\"", output);
             Assert.Contains("width=320", Probe(Path.Combine(_dir, "two.avi"), "stream=width"));
             Assert.InRange(Duration(Path.Combine(_dir, "two.avi")), 5.5, 6.8);
@@ -381,6 +385,13 @@ namespace Wellenor.Tests
             Assert.Contains("Using " + ini, output);
             Assert.DoesNotContain("Action did not complete successfully", output);
             AssertDumpedBreak(Path.Combine(ComXml, _tag + "-show.xml"));
+
+            // a recording without the channel tag is still scanned
+            File.Delete(Path.Combine(ComXml, _tag + "-show.xml"));
+            File.WriteAllText(Path.ChangeExtension(mpg, ".my"), "Title=News\n");
+            output = TestUtil.RunProfile("Advanced", mpg);
+            Assert.Contains("Running comskip", output);
+            Assert.DoesNotContain("Comskip scan failed", output);
         }
 
         [Fact]

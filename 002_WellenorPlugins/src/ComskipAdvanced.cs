@@ -21,8 +21,8 @@ namespace Wellenor.Plugins {
 
         private string _contextFile = string.Empty;
         /// <summary>
-        /// Each %name% is replaced by that metadata value. Names containing "Date" keep only the
-        /// text before the 'T'.
+        /// Each %name% is replaced by that metadata value; a name the metadata lacks is left as
+        /// it is. Names containing "Date" keep only the text before the 'T', when there is one.
         /// </summary>
         private string _argPattern = "--ini=channel%WM/MediaOriginalChannel%.ini";
 
@@ -52,10 +52,12 @@ namespace Wellenor.Plugins {
 
                     foreach (Match m in mc) {
                         MetadataItem mi = (MetadataItem)mData[m.Groups[1].Value]; 
+                        if (mi == null)
+                            continue;
                         string value = (string)mi.Value;
 
                         // If the value is a date remove the time portion
-                        if (m.Value.IndexOf("Date") > -1)
+                        if (m.Value.IndexOf("Date") > -1 && value.IndexOf("T") > -1)
                             argP = argP.Replace(m.Value, value.Substring(0, value.IndexOf("T")));
                         else
                             argP = argP.Replace(m.Value, value);

@@ -170,7 +170,7 @@ namespace Wellenor.Plugins
                     GetFfmpegProfiles();
 
                     // Get the node assoiated with our profile
-                    XmlNode nodeProfile = _ffmpegXml.SelectSingleNode(string.Format(@"/ffmpeg/profile/description[.='{0}']/..", Profile));
+                    XmlNode nodeProfile = _ffmpegXml.SelectSingleNode(string.Format(Profile.IndexOf('\'') < 0 ? @"/ffmpeg/profile/description[.='{0}']/.." : @"/ffmpeg/profile/description[.=""{0}""]/..", Profile));
 
                     if (nodeProfile != null && nodeProfile.HasChildNodes)
                     {

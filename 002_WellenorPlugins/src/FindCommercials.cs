@@ -208,6 +208,7 @@ namespace Wellenor.Plugins
 					if (applicSettings.StoreXmlWithFiles)
 					{
 						DumpCommercialsXml.WriteCommercials(_xmlFilename, finalCommercials);
+						commFile = _xmlFilename;
 					}
 					else
 					{

@@ -180,7 +180,7 @@ namespace Wellenor.Plugins {
 						Success = ext.Run(mEncoder, sb.ToString());
 
 						// Second mencoder pass
-						if ((SecondProfile != null) && (_mProfiles.Contains(SecondProfile)))
+						if (Success && (SecondProfile != null) && (_mProfiles.Contains(SecondProfile)))
 						{
 							DtbMencoderProfile profile2 = (DtbMencoderProfile)_mProfiles[SecondProfile];
 							hres = String.Format(profile2.DtbHres, Resolution);
@@ -190,6 +190,9 @@ namespace Wellenor.Plugins {
 
 							if ((SkipCommercials) && (File.Exists(edlFile)))
 								sb.AppendFormat(" -edl \"{0}\"", edlFile);
+
+							if ((Context.ContainsKey("SRTPath") == true) && File.Exists((string)Context["SRTPath"]))
+								sb.AppendFormat(" -sub \"{0}\"", Context["SRTPath"]);
 
 							ext = new RunExternal();
 							ext.Context = Context;

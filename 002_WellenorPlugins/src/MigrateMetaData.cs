@@ -81,7 +81,7 @@ namespace Wellenor.Plugins
                 {
                     // A target with a .wmv extension takes this branch even when it does not
                     // validate as DVR-MS.
-                    if (BaseSettings.ValidateDvrmsFile(targetFile, false) || Path.GetExtension(targetFile) == ".wmv")
+                    if (BaseSettings.ValidateDvrmsFile(targetFile, false) || Path.GetExtension(targetFile).ToLower() == ".wmv")
                     {
                         lows.Info("targetFile is DVR-MS, use AsfMetadataEditor");
                         using (AsfMetadataEditor targetEditor = new AsfMetadataEditor(targetFile, false))

@@ -81,9 +81,10 @@ namespace Wellenor.Plugins
                             {
                                 sub = origBroadCastDateTime.Value.ToString();
                                 // Keeps the date part of the original broadcast value, e.g.
-                                // "2010-05-01T20:00:00" gives "2010-05-01". This throws when the
-                                // value has no "T"; the catch then fails the migration.
-                                sub = sub.Substring(0, sub.IndexOf("T"));
+                                // "2010-05-01T20:00:00" gives "2010-05-01"; a value with no "T"
+                                // is kept whole.
+                                if (sub.IndexOf("T") > -1)
+                                    sub = sub.Substring(0, sub.IndexOf("T"));
                             }
                             else
                             {
@@ -111,9 +112,9 @@ namespace Wellenor.Plugins
 
                 metadata["WM/WMRVContentProtected"] = new MetadataItem("WM/WMRVContentProtected", false, MetadataItemType.BOOL);
 
-                // Files that pass the DVR-MS check or end in ".wmv" go through the ASF editor. The
-                // extension comparison is case-sensitive, so ".WMV" is rejected.
-                if (BaseSettings.ValidateDvrmsFile(targetFile, false) || Path.GetExtension(targetFile) == ".wmv")
+                // Files that pass the DVR-MS check or end in ".wmv", in any case, go through the
+                // ASF editor.
+                if (BaseSettings.ValidateDvrmsFile(targetFile, false) || Path.GetExtension(targetFile).ToLower() == ".wmv")
                 {
                     Wellenor.Common.lows.Info("targetFile is ASF, use AsfMetadataEditor");
                     using (AsfMetadataEditor metaDataEditor = new AsfMetadataEditor(targetFile, false))
