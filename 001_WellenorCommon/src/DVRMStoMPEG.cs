@@ -63,7 +63,7 @@ namespace Wellenor.Common
 		/// </summary>
 		private string BuildDefaultXGR()
 		{
-			DShowNET.IBaseFilter dvrms = null, muxer = null, dump = null, decrypt;
+			DShowNET.IBaseFilter dvrms, muxer, dump, decrypt;
 			DShowNET.IEnumPins enumpins;
 			DShowNET.IPin pin;
 			System.Text.StringBuilder sb,sbconnections;
@@ -80,53 +80,45 @@ namespace Wellenor.Common
 			sb.Append("<GRAPH version=\"1.0\">");
 
 			graph = CreateGraph();
-			try
-			{
-				dvrms = graph.AddSourceFilter(InputFile,null);
-				dvrms.GetClassID(out dvrguid);
-				sb.Append(FilterXML("dvrms",dvrguid.ToString(),ParameterXML("src",InputFile)));
 
-				muxer = (DShowNET.IBaseFilter)lows.CoCreateInstance(m_MultiplexorFilterGuid,"mpeg muxer");
-				graph.AddFilter(muxer,"muxer");
-				sb.Append(FilterXML("muxer",m_MultiplexorFilterGuid,""));
+			dvrms = graph.AddSourceFilter(InputFile,null);
+			dvrms.GetClassID(out dvrguid);
+			sb.Append(FilterXML("dvrms",dvrguid.ToString(),ParameterXML("src",InputFile)));
 
-				dump = (DShowNET.IBaseFilter)lows.CoCreateInstance(m_FileOutputFilterGuid,"mpeg file writer");
-				graph.AddFilter(dump,"dump");
-				sb.Append(FilterXML("dump",m_FileOutputFilterGuid,""));
+			muxer = (DShowNET.IBaseFilter)lows.CoCreateInstance(m_MultiplexorFilterGuid,"mpeg muxer");
+			graph.AddFilter(muxer,"muxer");
+			sb.Append(FilterXML("muxer",m_MultiplexorFilterGuid,""));
 
-				SetFilterOutputFile(dump);
+			dump = (DShowNET.IBaseFilter)lows.CoCreateInstance(m_FileOutputFilterGuid,"mpeg file writer");
+			graph.AddFilter(dump,"dump");
+			sb.Append(FilterXML("dump",m_FileOutputFilterGuid,""));
+
+			SetFilterOutputFile(dump);
 			
-				sbconnections.Append( ConnectWithXML(graph, "muxer",muxer,"dump",dump, true) );
+			sbconnections.Append( ConnectWithXML(graph, "muxer",muxer,"dump",dump, true) );
 
-				enumpins = dvrms.EnumPins();
-				enumpins.Next(1, out pin, out pinsfetched);
-				while (pin != null)
-				{
-					decrypt = (DShowNET.IBaseFilter) lows.CoCreateInstance("C4C4C4F2-0049-4E2B-98FB-9537F6CE516D","decrypt filter");
-					iconnectioncount++;
-					sDecryptInstance = "decypt" + iconnectioncount;
-					graph.AddFilter(decrypt,sDecryptInstance);
-					sb.Append(FilterXML(sDecryptInstance,"C4C4C4F2-0049-4E2B-98FB-9537F6CE516D",""));
-					sbconnections.Append( ConnectWithXML(graph, "dvrms",dvrms, sDecryptInstance, decrypt, true) );
-					// Decrypt to muxer may fail without an error; only the connection XML is left out.
-					sbconnections.Append( ConnectWithXML(graph, sDecryptInstance, decrypt, "muxer",muxer, false) );
-					Marshal.ReleaseComObject(decrypt);
-					enumpins.Next(1, out pin, out pinsfetched);
-				}
-				sb.Append(sbconnections.ToString());
-				sb.Append("</GRAPH>");
-				return sb.ToString();
-			}
-			finally
+			enumpins = dvrms.EnumPins();
+			enumpins.Next(1, out pin, out pinsfetched);
+			while (pin != null)
 			{
-				// The probe graph and its filters are released here, not at garbage collection, so
-				// they do not keep the input and output files open while the real graph runs.
-				foreach (object com in new object[] { dvrms, muxer, dump, graph })
-				{
-					if (com != null)
-						Marshal.ReleaseComObject(com);
-				}
+				decrypt = (DShowNET.IBaseFilter) lows.CoCreateInstance("C4C4C4F2-0049-4E2B-98FB-9537F6CE516D","decrypt filter");
+				iconnectioncount++;
+				sDecryptInstance = "decypt" + iconnectioncount;
+				graph.AddFilter(decrypt,sDecryptInstance);
+				sb.Append(FilterXML(sDecryptInstance,"C4C4C4F2-0049-4E2B-98FB-9537F6CE516D",""));
+				sbconnections.Append( ConnectWithXML(graph, "dvrms",dvrms, sDecryptInstance, decrypt, true) );
+				// Decrypt to muxer may fail without an error; only the connection XML is left out.
+				sbconnections.Append( ConnectWithXML(graph, sDecryptInstance, decrypt, "muxer",muxer, false) );
+				Marshal.ReleaseComObject(decrypt);
+				enumpins.Next(1, out pin, out pinsfetched);
 			}
+			sb.Append(sbconnections.ToString());
+			sb.Append("</GRAPH>");
+			// The probe graph and its filters are released now, so they keep no file open while
+			// the real graph runs.
+			foreach (object com in new object[] { dvrms, muxer, dump, graph })
+				Marshal.ReleaseComObject(com);
+			return sb.ToString();
 		}
 		/// <summary>
 		/// Returns the XML for the first pin pair that was linked. With bRaiseError false, no link
