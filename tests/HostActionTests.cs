@@ -212,6 +212,9 @@ namespace Wellenor.Tests
             commercials.SkipLastSpan = true;
             commercials.ContinueOnFail = true;
             TestUtil.SaveProfile("Cut", new FindCommercials(), commercials, new CutDVRMSFile(), new DoNothing());
+            // The cut of an earlier run, which a failed splice leaves as it is.
+            string earlier = Path.Combine(_dir, "show.dvr-ms");
+            File.WriteAllText(earlier, "earlier");
 
             string output = TestUtil.RunProfile("Cut", recording, Output("show.dvr-ms"));
 
@@ -232,6 +235,7 @@ namespace Wellenor.Tests
             Assert.Contains(NoInterface, second);
             Assert.Contains(Stopped, second);
             Assert.DoesNotContain("Do Nothing", output);
+            Assert.Equal("earlier", File.ReadAllText(earlier));
         }
 
         [Fact]
@@ -254,6 +258,14 @@ namespace Wellenor.Tests
             Assert.Contains(Stopped, splice);
             Assert.DoesNotContain("Files joined", output);
             Assert.False(File.Exists(Path.Combine(_dir, "joined.dvr-ms")));
+
+            // Order values that count from one, listed last first; a join of an earlier run stays.
+            File.WriteAllText(job, string.Format("<join><file path=\"{1}\" order=\"2\" /><file path=\"{0}\" order=\"1\" /></join>", first, second));
+            File.WriteAllText(Path.Combine(_dir, "joined.dvr-ms"), "earlier");
+            output = TestUtil.RunProfile("Join", job, Output("joined.dvr-ms"));
+            Assert.Contains(NoInterface, Step(output, "Begin splice"));
+            Assert.Contains("Join failed", output);
+            Assert.Equal("earlier", File.ReadAllText(Path.Combine(_dir, "joined.dvr-ms")));
         }
 
         [Fact]

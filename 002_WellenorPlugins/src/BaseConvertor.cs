@@ -61,6 +61,11 @@ namespace Wellenor.Plugins
             try
             {
                 this.maxIterations = maxIterations;
+                // A conversion before on this instance, hung or failed, does not decide this one.
+                isHung = false;
+                isFailed = false;
+                interationAtValue = 0;
+                lastValue = 0d;
                 // The event must exist before ConvertAsync starts, because a handler may call Set
                 // on it at any point.
                 mr = new ManualResetEvent(false);
@@ -85,6 +90,9 @@ namespace Wellenor.Plugins
             }
             finally
             {
+                // A cancelled converter may still raise events; they no longer reach the closed event.
+                con.ProgressChanged -= new ProgressChangedEventHandler(wc_ProgressChanged);
+                con.ConversionComplete -= new ConversionCompletedEventHandler(con_ConversionComplete);
                 if (mr != null)
                 {
                     mr.Close();

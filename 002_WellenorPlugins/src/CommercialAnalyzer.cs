@@ -248,9 +248,13 @@ namespace Wellenor.Plugins
 
 							saPtr = CreateShowAnalyzer(1);
 							int err = SetPath(FileToAnalyze, saPtr);
-							// SetPath must return 1, or the constructor throws.
+							// SetPath must return 1, or the analyzer is destroyed and the constructor throws.
 							if ( err != 1 )
+							{
+								DestroyShowAnalyzer(saPtr);
+								saPtr = IntPtr.Zero;
 								throw new System.ApplicationException("Could not set path");
+							}
 							usedSA = AnalyzerPreference.SA;
 						}
 						else
@@ -681,7 +685,11 @@ namespace Wellenor.Plugins
 					{
 						// Most likely an exception indicates the underlying analyzer has been
 						// destroyed.  To get aborting right, just kill the whole process!
-						Kill(saPtr);
+						try
+						{
+							Kill(saPtr);
+						}
+						catch{}
 						// Result 1 is reported with the error, and _complete then stops further
 						// timer work.
 						OnAnalyzerComplete(ex, 1);

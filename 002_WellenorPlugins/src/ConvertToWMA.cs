@@ -106,8 +106,10 @@ namespace Wellenor.Plugins {
                         dc.Add(pin);
 
                         int i = 0;
+                        bool rendered = false;
                         IEnumMediaTypes enumMedia;
                         pin.EnumMediaTypes(out enumMedia);
+                        dc.Add(enumMedia);
 
                         AMMediaType[] audioTypeInfo = new AMMediaType[1];
 
@@ -122,13 +124,14 @@ namespace Wellenor.Plugins {
                             Marshal.FreeCoTaskMem(fetchedTypes);
                         }
 
-                        // Every media type of each pin is examined, so a pin offering audio more
-                        // than once is rendered again for each audio type it lists.
+                        // Every media type of each pin is examined, and a pin offering audio is
+                        // rendered once, however many audio types it lists.
                         while (i != 0) {
                             AMMediaType mt = audioTypeInfo[0];
-                            if (mt.majorType == MediaType.Audio) {
+                            if (!rendered && mt.majorType == MediaType.Audio) {
                                 hr = graphBuilder.Render(pin);
                                 DsError.ThrowExceptionForHR(hr);
+                                rendered = true;
                             }
 
                             // Each type returned by Next is owned by this code and must be freed,

@@ -17,7 +17,7 @@ namespace Wellenor.Plugins
         private string _PrxFile = "cbrNTSC.prx";
         private string _ContextFile = "CutDvrmsFile";
         protected int _CompatibilityMode = 1;
-        private bool _cancellationPending = false;
+        protected bool _cancellationPending = false;
         protected int _TwoPass = 0;
         protected bool _isRunning = false;
         protected bool _inSecondPass = false;
@@ -218,6 +218,9 @@ namespace Wellenor.Plugins
                     cc.Convertor.TwoPass = this._TwoPass;
                     cc.Convertor.Profile = this.PrxFilePath;
 
+                    // A cancel or second pass of a run before on this instance does not carry over.
+                    this._cancellationPending = false;
+                    this._inSecondPass = false;
                     cc.Convertor.StartConversion();
                     this._isRunning = true;
                     while (this._isRunning)
@@ -252,9 +255,9 @@ namespace Wellenor.Plugins
                             }
 
                             lows.Info(string.Format("{0:##.##}%", progress));
-                            // Finish is checked only once progress reaches 100, when the first
-                            // pass of a two-pass run has to switch over to the second.
-                            if (progress >= 100f)
+                            // Finish is checked once progress reaches 100, or 50 in the first pass
+                            // of a two-pass run, which then has to switch over to the second.
+                            if (progress >= 100f || (this._TwoPass == 1 && !this._inSecondPass && progress >= 50f))
                             {
                                 try
                                 {
@@ -297,7 +300,8 @@ namespace Wellenor.Plugins
                     }
                     else
                     {
-                        Success = true;
+                        // A conversion stopped by Cancel is incomplete.
+                        Success = !this.CancellationPending;
                     }
 
                     // Logged on every path through the block, including a hang that is treated as

@@ -172,6 +172,9 @@ namespace Wellenor.Plugins
 						conv.PreferredVideoDecoder = (string)vFilters[VideoDecoder];
 					}
 
+					// A cancel or second pass of a run before on this instance does not carry over.
+					_cancellationPending = false;
+					_inSecondPass = false;
 					conv.StartConversion();
 
 
@@ -208,9 +211,9 @@ namespace Wellenor.Plugins
 								progressSameCounter = 0;
 							}
 							lows.Info(string.Format("{0:##.##}%", progress));
-                            // 100% is not enough to stop; the loop ends only when the converter
-                            // also reports it is no longer running.
-                            if (progress >= 100)
+                            // 100% (50% in the first pass of a two-pass run) is not enough to stop;
+                            // the loop ends only when the converter also reports it is no longer running.
+                            if (progress >= 100 || (_TwoPass == 1 && !_inSecondPass && progress >= 50))
                             {
                                 try
                                 {
@@ -257,7 +260,8 @@ namespace Wellenor.Plugins
                 }
                 else
                 {
-                    Success = true;
+                    // A conversion stopped by Cancel is incomplete.
+                    Success = !CancellationPending;
                 }
 
 			    lows.Info("WMV conversion complete");

@@ -90,10 +90,8 @@ namespace Wellenor.Plugins
             double duration = 0;
             try
             {
-                // This result is overwritten on the next line, so only the input-file validation
-                // decides whether to continue.
-                base.Success = ValidateOutputPath();
-                base.Success = BaseSettings.ValidateDvrmsFile(inFile);
+                // Both the output path and the input file must be valid to continue.
+                base.Success = ValidateOutputPath() && BaseSettings.ValidateDvrmsFile(inFile);
                 if (!base.Success)
                     return;
 
@@ -236,16 +234,15 @@ namespace Wellenor.Plugins
 
                     VideoSpanCollection processReset = new VideoSpanCollection();
                      
-                    // The retry writes a fixed temp name, so concurrent retries in the same temp
-                    // directory share this file.
-                    FileInfo tempFileInfo = new FileInfo(Path.Combine(mySettings.TempDirectory, @"tempDVRMS.dvr-ms"));
+                    // The retry copy has a unique temp name, so concurrent retries in the same temp
+                    // directory do not share it; it is deleted once the retry is done.
+                    FileInfo tempFileInfo = new FileInfo(Path.Combine(mySettings.TempDirectory, @"tempDVRMS" + Guid.NewGuid().ToString() + ".dvr-ms"));
                     VideoSpan tempSpan = new VideoSpan();
                     tempSpan.File = new FileInfo(inFile);
 
                     tempSpan.StartPosition = _retryOffset;
-                    // The retry copy drops _retryOffset seconds at both ends, yet the original
-                    // spans are reused against it unchanged, so they are not adjusted for the
-                    // start offset.
+                    // The retry copy drops _retryOffset seconds at both ends, so the original
+                    // spans are shifted by the start offset and kept inside the copy.
                     tempSpan.StopPosition = duration - _retryOffset;
                     processReset.Add(tempSpan);
                     LogSpan(tempSpan);
@@ -259,6 +256,8 @@ namespace Wellenor.Plugins
                         foreach (VideoSpan newSpan in spans)
                         {
                             newSpan.File = tempFileInfo;
+                            newSpan.StartPosition = Math.Max(0, newSpan.StartPosition - _retryOffset);
+                            newSpan.StopPosition = Math.Min(tempSpan.StopPosition - _retryOffset, newSpan.StopPosition - _retryOffset);
                         }
 
                         tempFile = AppendToFileName(outFile, Guid.NewGuid().ToString(), true);
@@ -292,6 +291,7 @@ namespace Wellenor.Plugins
                     }
                     else
                         lows.Info("Failed to create new dvr-ms to splice");
+                    tempFileInfo.Delete();
                 }
                 else
                 {
@@ -345,6 +345,7 @@ namespace Wellenor.Plugins
 
                     domain = AppDomain.CreateDomain(Guid.NewGuid().ToString());
                     _wait = new ManualResetEvent(false);
+                    _iterationsAtCurrent = 0;
 
                     splicer = (Splicer)domain.CreateInstanceAndUnwrap("Wellenor.Plugins", "Wellenor.Plugins.Splicer");
                     dc.Add(splicer);
@@ -354,7 +355,7 @@ namespace Wellenor.Plugins
                     splicer.DoWork(OutFile, spans, progressChangedEventHandler, conversionCompletedEventHandler, !_removeMetaData);
 
                     // Waits with no timeout; only completion or the hang check in
-                    // gen_ProgressChanged releases it.
+                    // gen_ProgressChanged, which runs whether or not progress is shown, releases it.
                     _wait.WaitOne();
                     splicer.UnHook(progressChangedEventHandler, conversionCompletedEventHandler);
                 }
@@ -367,6 +368,8 @@ namespace Wellenor.Plugins
                     splicer = null;
                     if (domain != null)
                         AppDomain.Unload(domain);
+                    if (_wait != null)
+                        _wait.Close();
                 }
             }
         }
@@ -375,38 +378,36 @@ namespace Wellenor.Plugins
             object sender,
             ProgressChangedEventArgs e)
         {
-            // Both logging and the hang check run only when progress is shown, so with
-            // HideProgress set a stalled splice is never detected.
-            if (!(bool)Context["HideProgress"])
+            // Only the logging depends on HideProgress; the hang check always runs.
+            bool show = !(bool)Context["HideProgress"];
+            if (e.ProgressPercentage != _currentPct)
             {
-                if (e.ProgressPercentage != _currentPct)
-                {
-                    _currentPct = e.ProgressPercentage;
-                    _iterationsAtCurrent = 0;
+                _currentPct = e.ProgressPercentage;
+                _iterationsAtCurrent = 0;
+                if (show)
                     lows.Info(string.Format("{0:##.##}%", e.ProgressPercentage));
-                    return;
-                }
+                return;
+            }
 
-                _iterationsAtCurrent++;
-                if (_iterationsAtCurrent < _allowedIterations)
-                {
+            _iterationsAtCurrent++;
+            if (_iterationsAtCurrent < _allowedIterations)
+            {
+                if (show)
                     lows.Info(string.Format("{0:##.##}%", e.ProgressPercentage));
-                    return;
-                }
+                return;
+            }
 
 
-                // Fires exactly once at the limit; later repeats fall through without signalling
-                // again.
-                if (_iterationsAtCurrent == _allowedIterations)
-                {
-                    lows.Info("DvrmsCutOutCommercials has hung, ending process");
-                    Success = false;
-                    
-                    
-                    if (_wait != null)
-                        _wait.Set();
-                }
+            // Fires exactly once at the limit; later repeats fall through without signalling
+            // again.
+            if (_iterationsAtCurrent == _allowedIterations)
+            {
+                lows.Info("DvrmsCutOutCommercials has hung, ending process");
+                Success = false;
                 
+                
+                if (_wait != null)
+                    _wait.Set();
             }
 
         }
@@ -418,8 +419,9 @@ namespace Wellenor.Plugins
             if (e.Error != null)
                 lows.Info(e.Error.Message);
 
-            // Success is set even when e.Error is present; the error is only logged.
-            Success = true;
+            // An error, or a splice already judged hung, leaves Success false.
+            if (!_wait.WaitOne(0))
+                Success = e.Error == null;
             lows.Info("End Splice");
             if (_wait != null)
                 _wait.Set();

@@ -89,6 +89,7 @@ namespace Wellenor.Plugins
                 if (File.Exists(outFilePath)) File.Delete(outFilePath);
                 File.Move(prepOutputFile, outFilePath);
             }
+            else if (File.Exists(prepOutputFile)) File.Delete(prepOutputFile);
 
             return Success;
         }
@@ -132,52 +133,50 @@ namespace Wellenor.Plugins
                 {
                     gen = null;
                     if (!(appDomain == null)) AppDomain.Unload(appDomain);
+                    if (_wait != null) _wait.Close();
                 }
             }
         }
 
         /// <summary>
-        /// Hang detection runs only while progress is shown, so with hideProgress true a stalled
-        /// splice is never ended here.
+        /// Hang detection runs whether or not progress is shown; hideProgress only stops the
+        /// logging.
         /// </summary>
         protected void gen_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
-            if (!hideProgress)
+            if (e.ProgressPercentage != _currentPct)
             {
-                if (e.ProgressPercentage != _currentPct)
+                // No problem has occurred.
+                _currentPct = e.ProgressPercentage;
+                _iterationsAtCurrent = 0;
+                if (!hideProgress) lows.Info(string.Format("{0:##.##}%",e.ProgressPercentage));
+            }
+            // The generator has hit a problem state or has hung. If the percentage value remains the same for
+            // the allowed number of iterations, the process is ended.
+
+            else
+            {
+                _iterationsAtCurrent++;
+
+                if (_iterationsAtCurrent < _allowedIterations)
                 {
-                    // No problem has occurred.
-                    _currentPct = e.ProgressPercentage;
-                    _iterationsAtCurrent = 0;
-                    lows.Info(string.Format("{0:##.##}%",e.ProgressPercentage));
+                    //Continue Processing
+                    if (!hideProgress) lows.Info(string.Format("{0:##.##}%",e.ProgressPercentage));
                 }
-                // The generator has hit a problem state or has hung. If the percentage value remains the same for
-                // the allowed number of iterations, the process is ended.
-
-                else
+                else if (_iterationsAtCurrent == _allowedIterations)
                 {
-                    _iterationsAtCurrent++;
-
-                    if (_iterationsAtCurrent < _allowedIterations)
-                    {
-                        //Continue Processing
-                        lows.Info(string.Format("{0:##.##}%",e.ProgressPercentage));
-                    }
-                    else if (_iterationsAtCurrent == _allowedIterations)
-                    {
-                        // Don't waste any time trying to process.
-                        lows.Info("DvrmsCutOutCommercials has hung, ending process");
-                        Success = false;
-                        if (_wait != null) _wait.Set();
-                        return;
-                    }
+                    // Don't waste any time trying to process.
+                    lows.Info("DvrmsCutOutCommercials has hung, ending process");
+                    Success = false;
+                    if (_wait != null) _wait.Set();
+                    return;
                 }
             }
         }
 
         /// <summary>
-        /// Success is set to true even when an error was reported, which also overrides an earlier
-        /// hang verdict.
+        /// Success is true only when no error was reported and the splice was not already judged
+        /// hung.
         /// </summary>
         private void gen_ConversionComplete(object sender, ConversionCompletedEventArgs e)
         {
@@ -185,7 +184,7 @@ namespace Wellenor.Plugins
             {
                 lows.Info(e.Error.Message);
             }
-            Success = true;
+            if (!_wait.WaitOne(0)) Success = e.Error == null;
             lows.Info("End Splice");
             if (_wait != null) _wait.Set();
         }

@@ -53,6 +53,7 @@ namespace Wellenor.Plugins {
 
 				if (xdoc.HasChildNodes) {
 					VideoSpanCollection vidSpans = new VideoSpanCollection();
+					ArrayList orders = new ArrayList();
 					XmlNodeList fileNodes = xdoc.SelectNodes("//file");
 					foreach(XmlNode node in fileNodes) {
 						VideoSpan span = new VideoSpan();
@@ -67,9 +68,12 @@ namespace Wellenor.Plugins {
 						span.File = new FileInfo(name);
 						span.StartPosition = 0;
 						span.StopPosition  = runTime;
-						// Each span goes in at the index given by its order attribute, not in
-						// document order.
-						vidSpans.Insert(order, span);
+						// The spans are joined by ascending order attribute; of equal values the
+						// one listed later goes first.
+						int index = 0;
+						foreach (int o in orders) if (o < order) index++;
+						orders.Insert(index, order);
+						vidSpans.Insert(index, span);
 					}
 
 					DVRMSSplicer spl = new DVRMSSplicer(vidSpans, outputFile);

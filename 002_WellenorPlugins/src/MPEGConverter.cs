@@ -98,6 +98,7 @@ namespace Wellenor.Plugins
 						// pins remain, which ends the loop.
 						while (dvrPin[0] != null)
 						{
+							dc.Add(dvrPin[0]);
 							// count is 1-based and forms both the source pin name "DVR Out - n"
 							// and the unique filter names, so it must rise once per pin before any
 							// name is built.

@@ -101,8 +101,8 @@ namespace Wellenor.Plugins
             {
                 int percentCompleted = 0;
                 // The first byte of pValue is treated as the percentage; other statuses may carry
-                // no payload, hence the length check.
-                if (pValue.Length > 0)
+                // no payload (null or empty), hence the check.
+                if (pValue != null && pValue.Length > 0)
                     percentCompleted = pValue[0];
 
                 if (percentCompleted == 100)
@@ -115,13 +115,18 @@ namespace Wellenor.Plugins
                     case WMT_STATUS.WMT_ERROR:
                         lows.Info("Error Indexing File");
                         this._success = false;
-                        this._mr.Set();
+                        if (this._mr != null) this._mr.Set();
+                        // A status that follows keeps the failure and sets no event.
+                        this._mr = null;
                         break;
-                    // WMT_STOPPED counts as success, so a stop that follows an error would
-                    // overwrite the failure.
+                    // WMT_STOPPED counts as success unless an error came first.
                     case WMT_STATUS.WMT_STOPPED:
-                        this._success = true;
-                        this._mr.Set();
+                        if (this._mr != null)
+                        {
+                            this._success = true;
+                            this._mr.Set();
+                            this._mr = null;
+                        }
                         break;
                 }
             }
