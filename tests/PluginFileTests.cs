@@ -338,6 +338,35 @@ namespace Wellenor.Tests
             Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(moved)));
         }
 
+        [Fact]
+        public void FileOperationsFillTheFolderForEachFileAndATestKeepsTheEntry()
+        {
+            FileOperation copy = TestUtil.FileStep(FileOp.Copy, "InputFile", "%Dest%");
+            FileOperationWait waitCopy = WaitStep(FileOp.Copy, "InputFile", Path.Combine(_dir, "%Name%m"));
+            foreach (string name in new[] { "a", "b" })
+            {
+                Hashtable c = TestUtil.NewContext(Plain(name + ".mpg"), "out.mpg");
+                c["Name"] = name;
+                c["Dest"] = Directory.CreateDirectory(Path.Combine(_dir, name)).FullName;
+                Assert.True(TestUtil.RunStep(copy, c));
+                Assert.True(TestUtil.RunStep(waitCopy, c));
+                Assert.True(File.Exists(Path.Combine(_dir, name, name + ".mpg")), name);
+                Assert.True(File.Exists(Path.Combine(_dir, name + "m", name + ".mpg")), name);
+            }
+
+            // a test leaves the entry; a delete needs no destination
+            string file = Plain("rec.mpg");
+            Hashtable t = TestUtil.NewContext(file, "out.mpg");
+            Assert.True(TestUtil.RunStep(TestUtil.FileStep(FileOp.Exists, "InputFile", _dir + "x"), t));
+            Assert.False(TestUtil.RunStep(TestUtil.FileStep(FileOp.NotExists, "InputFile", _dir + "x"), t));
+            Assert.True(TestUtil.RunStep(WaitStep(FileOp.Exists, "InputFile", _dir + "x"), t));
+            Assert.Equal(file, t["InputFile"]);
+            Assert.True(TestUtil.RunStep(WaitStep(FileOp.Delete, "InputFile", null), t));
+            Assert.True(TestUtil.RunStep(TestUtil.FileStep(FileOp.Delete, "OutputFile", null), TestUtil.NewContext("", Plain("out.mpg"))));
+            Assert.False(File.Exists(file));
+            Assert.False(File.Exists(Path.Combine(_dir, "out.mpg")));
+        }
+
         private static Hashtable ShowContext(string file)
         {
             return TestUtil.NewContext(file, "out.mpg", "Title", "Show", "WM/SubTitle", "Pilot", "WM/MediaOriginalBroadcastDateTime", "2008-03-14T20:00:00");
@@ -367,6 +396,9 @@ namespace Wellenor.Tests
             Assert.True(TestUtil.RunStep(rename, c));
             Assert.Equal("three", File.ReadAllText(taken));
             Assert.Equal(taken, c["InputFile"]);
+            // run again on the file it named: the file stays
+            Assert.True(TestUtil.RunStep(rename, c));
+            Assert.Equal("three", File.ReadAllText(taken));
         }
 
         [Fact]
@@ -414,11 +446,41 @@ namespace Wellenor.Tests
             c = ShowContext(Plain("three.mpg", "three"));
             Assert.True(TestUtil.RunStep(rename, c));
             Assert.Equal("three", File.ReadAllText(taken));
+            Assert.True(TestUtil.RunStep(rename, c));
+            Assert.Equal("three", File.ReadAllText(taken));
 
             rename.WhenFileExists = IfFileExists.AppendGuid;
             c = ShowContext(Plain("four.mpg", "four"));
             Assert.True(TestUtil.RunStep(rename, c));
             Assert.Matches(@"Show - Pilot - [0-9a-f-]{36}\.mpg$", (string)c["InputFile"]);
+        }
+
+        [Fact]
+        public void RenamesOfATakenNameKeepTheTitleStripped()
+        {
+            Plain("NewsLate - Pilot.mpg", "taken");
+            AdvancedFileRename advanced = new AdvancedFileRename();
+            advanced.ContextFile = "InputFile";
+            advanced.NamePattern = "%Title% - %WM/SubTitle%";
+            RenameFile rename = new RenameFile();
+            rename.ContextFile = "InputFile";
+            rename.WhenFileExists = IfFileExists.AppendShowDate;
+            Func<BaseAction, string> run = step =>
+            {
+                Hashtable c = ShowContext(Plain("rec.mpg"));
+                ((Hashtable)c["MetaData"])["Title"] = new MetadataItem("Title", "News/Late", DirectShowLib.SBE.MetadataItemType.String);
+                Assert.True(TestUtil.RunStep(step, c));
+                Assert.Equal(_dir, Path.GetDirectoryName((string)c["InputFile"]));
+                return Path.GetFileName((string)c["InputFile"]);
+            };
+            string guid = @"^NewsLate - Pilot - [0-9a-f-]{36}\.mpg$";
+            Assert.Matches(guid, run(advanced));
+            Assert.Equal("NewsLate - Pilot - 2008-03-14.mpg", run(rename));
+            File.Delete(Path.Combine(_dir, "NewsLate - Pilot - 2008-03-14.mpg"));
+            advanced.WhenFileExists = IfFileExists.AppendShowDate;
+            rename.WhenFileExists = IfFileExists.AppendGuid;
+            Assert.Equal("NewsLate - Pilot - 2008-03-14.mpg", run(advanced));
+            Assert.Matches(guid, run(rename));
         }
 
         [Fact]

@@ -230,6 +230,16 @@ namespace Wellenor.Tests
             File.Delete(file);
             Assert.True(waiting.Join(10000));
             Assert.False(queued);
+
+            // a PollTime of 0 polls every second until the file is idle
+            throttle.PollTime = "0";
+            File.WriteAllText(file, "recording");
+            File.SetLastWriteTime(file, DateTime.Now.AddSeconds(-58));
+            waiting = new Thread(() => queued = TestUtil.RunStep(throttle, c));
+            waiting.IsBackground = true;
+            waiting.Start();
+            Assert.True(waiting.Join(10000));
+            Assert.True(queued);
         }
     }
 }

@@ -86,12 +86,14 @@ namespace Wellenor.Plugins
                     base.Success = false;
                     return;
                 }
-                // Invalid characters are stripped after the extension is added. "-  -", which is
-                // left by an empty value between two " - " separators, is collapsed to "-".
-                string tmpName = string.Format("{0}{1}", 
-                    newFileName.ToString().Trim().Replace("-  -","-"), 
-                    Path.GetExtension(ourFile)).Replace(":","").Replace(@"\","").Replace("/","")
+                // Invalid characters are stripped from newFileName, which the names for a taken
+                // file below are built from too. "-  -", which is left by an empty value between
+                // two " - " separators, is collapsed to "-".
+                newFileName = newFileName.ToString().Trim().Replace("-  -","-").Replace(":","").Replace(@"\","").Replace("/","")
                     .Replace("*", "").Replace("?", "").Replace("\"", "").Replace("<", "").Replace(">", "").Replace("|", "");
+                string tmpName = string.Format("{0}{1}", 
+                    newFileName, 
+                    Path.GetExtension(ourFile));
 
                 string newPath = Path.Combine(Path.GetDirectoryName(ourFile), tmpName);
                 lows.Info("New Path: {0}", newPath);
@@ -100,9 +102,8 @@ namespace Wellenor.Plugins
                     switch (WhenFileExists)
                     {
                         case IfFileExists.AppendGuid:
-                            // The suffix is added to newFileName and not to the cleaned name.
-                            // Characters that were stripped before can reappear here, and the new
-                            // path is not checked again.
+                            // The suffix is added to the stripped name; the new path is not
+                            // checked again.
                             newFileName = newFileName + " - " + Guid.NewGuid().ToString();
                             tmpName = string.Format("{0}{1}", 
                                 newFileName.Trim(), 
@@ -114,7 +115,7 @@ namespace Wellenor.Plugins
                             break;
                         case IfFileExists.AppendShowDate:
                             //chop the time off
-                            sDate = sDate.Substring(0, sDate.IndexOf("T"));
+                            sDate = sDate.Split('T')[0];
                             newFileName = newFileName + " - " + sDate;
                             tmpName = string.Format("{0}{1}", 
                                 newFileName.Trim(), 
@@ -124,8 +125,10 @@ namespace Wellenor.Plugins
                             break;
                         case IfFileExists.Overwrite:
                             // The existing file is deleted before the move, because File.Move
-                            // throws when the target exists.
-                            File.Delete(newPath);
+                            // throws when the target exists; a file that already has the name is
+                            // itself the target and stays.
+                            if (String.Compare(newPath, ourFile, true) != 0)
+                                File.Delete(newPath);
                             break;
                     }
                 }

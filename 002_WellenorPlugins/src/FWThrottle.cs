@@ -108,9 +108,8 @@ namespace Wellenor.Plugins
                 using (_fileWait = new ManualResetEvent(false))
                 {
                     // The first poll comes after 1 second, then every PollTime seconds; a PollTime
-                    // of 0 means only that single poll. The timer is disposed once the wait is
-                    // released.
-                    using (_pollTimer = new Timer(new TimerCallback(PollFile), null, 1000, _pollTime * 1000))
+                    // of 0 polls every second. The timer is disposed once the wait is released.
+                    using (_pollTimer = new Timer(new TimerCallback(PollFile), null, 1000, Math.Max(_pollTime, 1) * 1000))
                     {
                         lows.Info("Waiting to process file");
                         _fileWait.WaitOne();

@@ -78,17 +78,18 @@ namespace Wellenor.Plugins
             {
                 string InFile = (string)Context[ContextFile];
                 string OutFile = string.Empty;
+                // A Delete or an Exists test may have no destination.
+                string DestPath = _destinationPath ?? string.Empty;
 
-                // The substitution is written back into _destinationPath, so the placeholders are
-                // consumed after the first run. Empty or missing values leave their placeholder in
-                // place.
-                MatchCollection matches = Regex.Matches(_destinationPath, "%([^%]+)%");
+                // The substitution is made in DestPath, so _destinationPath keeps the placeholders
+                // for the next run. Empty or missing values leave their placeholder in place.
+                MatchCollection matches = Regex.Matches(DestPath, "%([^%]+)%");
                 foreach (Match m in matches)
                 {
                     string val = Context[m.Groups[1].Value] as string;
                     if (!string.IsNullOrEmpty(val))
                     {
-                        _destinationPath = _destinationPath.Replace(m.Value, val);
+                        DestPath = DestPath.Replace(m.Value, val);
                     }
                 }
                 
@@ -102,9 +103,9 @@ namespace Wellenor.Plugins
 
                 // A value of 0 is treated like Copy, as an operation that needs the destination
                 // directory to exist.
-                if ((WhatOperation == 0 || WhatOperation == FileOp.Copy) && !Directory.Exists(DestinationPath))
+                if ((WhatOperation == 0 || WhatOperation == FileOp.Copy) && !Directory.Exists(DestPath))
                 {
-                    lows.Info("{0} does not exist", DestinationPath);
+                    lows.Info("{0} does not exist", DestPath);
                     Success = false;
                     return;
                 }
@@ -115,7 +116,7 @@ namespace Wellenor.Plugins
                 System.Threading.Thread.Sleep(1000);
                 System.GC.Collect();
 
-                OutFile = Path.Combine(DestinationPath, Path.GetFileName(InFile));
+                OutFile = Path.Combine(DestPath, Path.GetFileName(InFile));
 
                 switch (WhatOperation)
                 {
@@ -129,8 +130,9 @@ namespace Wellenor.Plugins
                         break;
                     case FileOp.Delete:
                         OutFile = string.Empty;
-                        // Retries until the delete succeeds. There is no retry limit, so a handle
-                        // that is never released keeps this loop running.
+                        // Tries again once after releasing this process's handles; a handle that
+                        // is still held fails the action.
+                        bool released = false;
                         while (true)
                         {
                             try
@@ -141,7 +143,10 @@ namespace Wellenor.Plugins
                             catch (IOException ex)
                             {
                                 lows.Info(ex.Message);
+                                if (released)
+                                    throw;
                                 ReleaseFileHandle.Release(InFile);
+                                released = true;
                             }
                         }
                         Success = true;
@@ -152,14 +157,16 @@ namespace Wellenor.Plugins
                         Success = true;
                         break;
                     case FileOp.Exists:
+                        OutFile = InFile;
                         Success = File.Exists(InFile);
                         break;
                     case FileOp.NotExists:
+                        OutFile = InFile;
                         Success = !File.Exists(InFile);
                         break;
                 }
-                // After a Delete or recycle the key is set to an empty string. For Exists and
-                // NotExists it gets the destination-based path, even though nothing moved.
+                // After a Delete or recycle the key is set to an empty string. Exists and
+                // NotExists keep the tested path.
                 Context[ContextFile] = OutFile;
                 lows.Info("File Operation {0}", (Success?"completed":"failed"));
             }

@@ -91,9 +91,12 @@ namespace Wellenor.Plugins
                 string outName = string.Empty;
                 this.Success = false;
                 DateTime dt = DateTime.Now;
+                // Tokens are replaced in this copy, so the configured path keeps them for the next
+                // file. A Delete or an Exists test may have no destination.
+                string destPath = _destinationPath ?? String.Empty;
 
                 // Support for changing the destination path dynamically
-                MatchCollection mucolExecuteStrings = Regex.Matches(_destinationPath, @"%([^%]+)%");
+                MatchCollection mucolExecuteStrings = Regex.Matches(destPath, @"%([^%]+)%");
                 foreach (Match mucolExecuteString in mucolExecuteStrings)
                 {
                     string regName = mucolExecuteString.Groups[1].Value;
@@ -115,9 +118,7 @@ namespace Wellenor.Plugins
                     // Path separators and other characters not allowed in file names are removed
                     // so the value cannot add folders or break the path.
                     szValue = Regex.Replace(szValue, @"(\\|/|:|\?|""|<|>|\||\*)", ""); // strip invalid characters
-                    // The field itself is rewritten, so tokens are gone after the first run of
-                    // this instance.
-                    _destinationPath = _destinationPath.Replace(mucolExecuteString.Value, szValue);
+                    destPath = destPath.Replace(mucolExecuteString.Value, szValue);
                 }
 
                 // A missing file ends the action at once with no retries; only NotExists treats
@@ -132,10 +133,10 @@ namespace Wellenor.Plugins
                     return;
                 }
 
-                if ((this.WhatOperation == FileOp.Copy || this.WhatOperation == FileOp.Move) && !Directory.Exists(this.DestinationPath))
+                if ((this.WhatOperation == FileOp.Copy || this.WhatOperation == FileOp.Move) && !Directory.Exists(destPath))
                 {
-                    lows.Info("{0} does not exist, try to create it.", this.DestinationPath);
-                    BaseSettings.CreateDirectory(this.DestinationPath);
+                    lows.Info("{0} does not exist, try to create it.", destPath);
+                    BaseSettings.CreateDirectory(destPath);
                 }
 
                 while (!this.Success)
@@ -154,43 +155,44 @@ namespace Wellenor.Plugins
                         System.GC.Collect();
                         System.Threading.Thread.Sleep(1000);
                         System.GC.Collect();
-                        outName = Path.Combine(this.DestinationPath, Path.GetFileName(filePath));
+                        outName = Path.Combine(destPath, Path.GetFileName(filePath));
                         switch (this.WhatOperation)
                         {
                             case FileOp.Move:
                                 File.Move(filePath, outName);
                                 this.Success = true;
-                                this.CleanupArtifacts(filePath);
+                                this.CleanupArtifacts(filePath, destPath);
                                 Context[ContextFile] = outName;
                                 break;
                             case FileOp.Copy:
                                 File.Copy(filePath, outName);
                                 this.Success = true;
-                                this.CleanupArtifacts(filePath);
+                                this.CleanupArtifacts(filePath, destPath);
                                 Context[ContextFile] = outName;
                                 break;
                             case FileOp.Delete:
                                 outName = String.Empty;
                                 File.Delete(filePath);
                                 this.Success = true;
-                                this.CleanupArtifacts(filePath);
+                                this.CleanupArtifacts(filePath, destPath);
                                 break;
                             case FileOp.MoveToRecycleBin:
                                 outName = String.Empty;
                                 FileSystem.DeleteFile(filePath, UIOption.OnlyErrorDialogs, RecycleOption.SendToRecycleBin, UICancelOption.DoNothing);
                                 this.Success = true;
-                                this.CleanupArtifacts(filePath);
+                                this.CleanupArtifacts(filePath, destPath);
                                 break;
                             case FileOp.Exists:
+                                outName = filePath;
                                 this.Success = File.Exists(filePath);
                                 break;
                             case FileOp.NotExists:
+                                outName = filePath;
                                 this.Success = !File.Exists(filePath);
                                 break;
                         }
                         // This runs for every operation, so Delete and recycle-bin leave an empty
-                        // entry, and Exists overwrites the entry with the combined destination
-                        // path.
+                        // entry; Exists and NotExists keep the tested path.
                         Context[ContextFile] = outName;
                         lows.Info("File Operation {0}", (this.Success) ? "completed" : "failed");
                     }
@@ -210,7 +212,7 @@ namespace Wellenor.Plugins
             }
 		}
 
-		private void CleanupArtifacts(string orgFile)
+		private void CleanupArtifacts(string orgFile, string destPath)
 		{
 			if (!_includeArtifacts)
 				return;
@@ -222,7 +224,7 @@ namespace Wellenor.Plugins
 				{
 					try
 					{
-						string outNameS = Path.Combine(this.DestinationPath, Path.GetFileName(artifact));
+						string outNameS = Path.Combine(destPath, Path.GetFileName(artifact));
 						switch (this.WhatOperation)
 						{
 							case FileOp.Move:

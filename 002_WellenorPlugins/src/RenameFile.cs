@@ -48,6 +48,11 @@ namespace Wellenor.Plugins {
 		public override void Process() {			
 			string filename = (string)Context[ContextFile];
 			IDictionary mData = (IDictionary)Context["MetaData"];
+			if (mData == null) {
+				lows.Info("No metadata to rename {0}", filename);
+				Success = false;
+				return;
+			}
 			StringBuilder sb = new StringBuilder();
 
 			MetadataItem title = (MetadataItem)mData["Title"];
@@ -79,11 +84,9 @@ namespace Wellenor.Plugins {
 						sb.Append(fnames[i]);
 				}
 
-				// Strips characters not allowed in Windows file names.
-				string npFilename = string.Format("{0}{1}"
-					, sb.ToString().Trim()
-					, Path.GetExtension(filename))
-					.Replace(":", "")
+				// Strips characters not allowed in Windows file names from sb, which the names
+				// for a taken file below are built from too.
+				sb.Replace(":", "")
 					.Replace(@"\", "")
 					.Replace("/", "")
 					.Replace("*", "")
@@ -92,12 +95,15 @@ namespace Wellenor.Plugins {
 					.Replace("<", "")
 					.Replace(">", "")
 					.Replace("|", "");
+				string npFilename = string.Format("{0}{1}"
+					, sb.ToString().Trim()
+					, Path.GetExtension(filename));
 				string nFilename = Path.Combine(Path.GetDirectoryName(filename), npFilename);
 
 				if (File.Exists(nFilename)) {
 					switch (WhenFileExists) {
 						case IfFileExists.AppendGuid:
-							// sb still holds the joined name without extension, so the suffix
+							// sb still holds the stripped name without extension, so the suffix
 							// lands before the extension.
 							sb.AppendFormat(" - {0}"
 								, Guid.NewGuid().ToString());
@@ -107,7 +113,7 @@ namespace Wellenor.Plugins {
 							break;
 						case IfFileExists.AppendShowDate:
 							// Uses the broadcast date even when UseDate is off.
-							tempDate = tempDate.Substring(0, tempDate.IndexOf("T"));
+							tempDate = tempDate.Split('T')[0];
 							sb.AppendFormat(" - {0}"
 								, tempDate);
 							npFilename = string.Format("{0}{1}", sb.ToString().Trim()
@@ -115,7 +121,9 @@ namespace Wellenor.Plugins {
 							nFilename = Path.Combine(Path.GetDirectoryName(filename), npFilename);
 							break;
 						case IfFileExists.Overwrite:
-							File.Delete(nFilename);
+							// A file that already has the name is itself the target and stays.
+							if (String.Compare(nFilename, filename, true) != 0)
+								File.Delete(nFilename);
 							break;
 					}					
 				}
