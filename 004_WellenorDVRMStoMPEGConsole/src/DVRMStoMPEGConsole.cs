@@ -13,10 +13,10 @@ namespace Wellenor.DVRMStoMPEGConsole
 		[STAThread]
 		static void Main(string[] args)
 		{
-			DVRMStoMPEGConsole darc = new DVRMStoMPEGConsole();
+			DVRMStoMPEGConsole console = new DVRMStoMPEGConsole();
 			// The last argument lists the switches passed on to the base handling in addition to
 			// those read here.
-			darc.ConsoleMain(args, "Renders graph files as per GraphRenderer.exe, however does not need a graph file. A default graph is created using Cyberlink MPEG muxer. Different muxers can be specified for the default graph. Also the program can optionally strip out commercials is the resulting file is an MPEG file", "/cs /mfg /fofg");
+			console.ConsoleMain(args, "Renders graph files as per GraphRenderer.exe, however does not need a graph file. A default graph is created using Cyberlink MPEG muxer. Different muxers can be specified for the default graph. Also the program can optionally strip out commercials is the resulting file is an MPEG file", "/cs /mfg /fofg");
 		}
 
 		public override void ConsoleFunction(CommandLine cl, Hashtable Context)

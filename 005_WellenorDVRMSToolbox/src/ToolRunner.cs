@@ -25,10 +25,10 @@ namespace Wellenor.DVRMSToolbox {
 				,	sPriority = "";
 
 			CommandLine cmdLine;
-			Profiles ps;
-			ConditionProfiles cps;
-			StringCollection storedfns;
-			string lF;
+			Profiles profiles;
+			ConditionProfiles conditions;
+			StringCollection processedFiles;
+			string processedLog;
 
 			try
 			{
@@ -68,19 +68,19 @@ namespace Wellenor.DVRMSToolbox {
 					lows.DirectoryExists(sOutputDir, "Output Directory (/od) must be specified.");
 				}
 
-				ps = lows.GetProfiles();
-				cps = lows.GetConditions();
+				profiles = lows.GetProfiles();
+				conditions = lows.GetConditions();
 
 				// The processed-files list lives beside the program, not in the working directory,
 				// so it is shared by every run whatever /pd is.
-				lF = Path.Combine(lows.AppPath, PROCESSED_FILES_LOG);
-				if (File.Exists(lF))
+				processedLog = Path.Combine(lows.AppPath, PROCESSED_FILES_LOG);
+				if (File.Exists(processedLog))
 				{
-					storedfns = (StringCollection)Settings.DeserializeXml(lF , typeof(StringCollection));
+					processedFiles = (StringCollection)Settings.DeserializeXml(processedLog , typeof(StringCollection));
 				}
 				else
 				{
-					storedfns = new StringCollection();
+					processedFiles = new StringCollection();
 				}
 
 				ProcessPriorityClass prio;
@@ -114,57 +114,57 @@ namespace Wellenor.DVRMSToolbox {
 				{
 						dumpPath = "";
 				}
-				foreach (string fN in Directory.GetFiles(sProcessingDir, "*.dvr-ms"))
+				foreach (string fileName in Directory.GetFiles(sProcessingDir, "*.dvr-ms"))
 				{
-					lows.Info(string.Format("FileName = {0}", fN));
+					lows.Info(string.Format("FileName = {0}", fileName));
 
 					// Full paths are compared, so the same file reached through a different /pd
 					// path counts as new.
-					if ((!storedfns.Contains(fN)) && File.Exists(fN))
+					if ((!processedFiles.Contains(fileName)) && File.Exists(fileName))
 					{
 						// we need to pass some reference to the 
 						// file name for various conditions.
-						Hashtable mt = lows.GetMetaTags(fN, MediaInfoDetail.FileInfo);
+						Hashtable metaTags = lows.GetMetaTags(fileName, MediaInfoDetail.FileInfo);
 						bool bOk = false;
 
 
 						// loop through the condition set
-						foreach (ConditionDefinition cd in cps)
+						foreach (ConditionDefinition cd in conditions)
 						{
 							lows.Info(string.Format("Testing \"{0}\"",cd.Description));
 
 							// Conditions are tried in order and only the first match runs; later
 							// conditions are never tested for that file.
-							if (lows.TestConditions(mt , cd.CC, cd.Operator))
+							if (lows.TestConditions(metaTags , cd.CC, cd.Operator))
 							{
 								lows.Info(string.Format("\"{0}\" is a match.",cd.Description));
 
-								Hashtable pt = new Hashtable();
+								Hashtable context = new Hashtable();
 
-								pt["Debug"] =  cmdLine.Exists("/debug");
-								pt["HideProgress"] = cmdLine.Exists("/hideprogress");
+								context["Debug"] =  cmdLine.Exists("/debug");
+								context["HideProgress"] = cmdLine.Exists("/hideprogress");
 								
 								// optional params
-								pt["Graph"] = lows.StandardFileProperty(cmdLine, "/gf=" , sWorkingDir);
+								context["Graph"] = lows.StandardFileProperty(cmdLine, "/gf=" , sWorkingDir);
 
 
-								pt["Dump"] = dumpPath;
-								pt["WorkingDirectory"] = sWorkingDir;
-								pt["OutputFile"] = Path.Combine (sOutputDir, BaseAction.AppendToFileName(fN , "_tooled", false));
-								pt["InputFile"] = fN;
-								pt["MetaData"] = mt;
+								context["Dump"] = dumpPath;
+								context["WorkingDirectory"] = sWorkingDir;
+								context["OutputFile"] = Path.Combine (sOutputDir, BaseAction.AppendToFileName(fileName , "_tooled", false));
+								context["InputFile"] = fileName;
+								context["MetaData"] = metaTags;
 	
-								ActionCollection p = ps[cd.ProfileName];
+								ActionCollection p = profiles[cd.ProfileName];
 								if (p != null)
 								{
-									if (p.Run(pt)) 
+									if (p.Run(context)) 
 									{
-										lows.Info(string.Format("{0} Processed.",fN));
+										lows.Info(string.Format("{0} Processed.",fileName));
 										bOk = true;
 									}
 									else
 									{
-										lows.Info(string.Format("Error processing file {0}", fN));
+										lows.Info(string.Format("Error processing file {0}", fileName));
 										bOk = false;
 									}
 								}
@@ -175,18 +175,18 @@ namespace Wellenor.DVRMSToolbox {
 
 								// The file is recorded even when its profile fails or is missing,
 								// so it is never retried on a later run.
-								storedfns.Add(fN);
+								processedFiles.Add(fileName);
 								break;
 							}
 						}
 
-						if (!bOk) lows.Info(string.Format("{0} Skipped.",fN));
+						if (!bOk) lows.Info(string.Format("{0} Skipped.",fileName));
 					}
 				}
 
 				// The list is saved only after the whole folder is done; an exception part way
 				// skips this and the handled files are redone next run.
-				Settings.SerializeXml(lF, storedfns);
+				Settings.SerializeXml(processedLog, processedFiles);
 
 			}
 			catch (Exception exc)
