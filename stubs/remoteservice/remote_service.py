@@ -1,6 +1,6 @@
 #!/usr/bin/env python3
 """Stands in for the remote processing service of another machine, the server that
-RemoteServicesClient (001_WellenorCommon/src/Shared/RemoteServicesClient.cs) talks to.
+RemoteServicesClient (Wellenor.Common/src/Shared/RemoteServicesClient.cs) talks to.
 
     python3 remote_service.py PORT FOLDER
 
