@@ -101,9 +101,9 @@ namespace Wellenor.Plugins
                     return;
                 }
 
-                // A value of 0 is treated like Copy, as an operation that needs the destination
+                // Move is treated like Copy, as an operation that needs the destination
                 // directory to exist.
-                if ((WhatOperation == 0 || WhatOperation == FileOp.Copy) && !Directory.Exists(DestPath))
+                if ((WhatOperation == FileOp.Move || WhatOperation == FileOp.Copy) && !Directory.Exists(DestPath))
                 {
                     lows.Info("{0} does not exist", DestPath);
                     Success = false;
