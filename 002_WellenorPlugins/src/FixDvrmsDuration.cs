@@ -324,7 +324,7 @@ namespace Wellenor.Plugins {
 
                                 // With a zero duration the division gives infinity or NaN;
                                 // infinity passes the >100 check and ends the loop.
-                                double percent = (pos * 100d) / (double)duration;
+                                double percent = (pos * 100d) / duration;
                                 if (percent > 0) {
                                     if (showStatus) {
                                         lows.Info("{0:##.##}%", percent);

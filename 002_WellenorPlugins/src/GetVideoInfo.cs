@@ -45,8 +45,8 @@ namespace Wellenor.Plugins
             {
                 // The cache file goes to the shared XML folder unless the settings say to keep it
                 // beside the recording.
-                string szPath = ((BaseSettings)mySett).ComXmlPath;
-                if( ((BaseSettings)BaseAction.mySettings).StoreXmlWithFiles )
+                string szPath = mySett.ComXmlPath;
+                if( BaseAction.mySettings.StoreXmlWithFiles )
                     szPath = Path.GetDirectoryName((string)Context[this.ContextFile]);
                 // The cache file is named after the recording with a "vih" extension, e.g.
                 // "show.vih".

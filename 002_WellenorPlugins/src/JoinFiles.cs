@@ -94,10 +94,10 @@ namespace Wellenor.Plugins {
 							bool hasError = true;
 							foreach (VideoSpan vidSpan in vidSpans) {
 								string xmlFile = Path.GetFileName(ChangeFileExtension(vidSpan.File.FullName, "xml"));
-								if (File.Exists(Path.Combine((string)xmlPath, (string)xmlFile))) {
+								if (File.Exists(Path.Combine(xmlPath, xmlFile))) {
 									// Load the commercial XML
 									XmlDocument xDoc = new XmlDocument();
-									xDoc.Load(Path.Combine((string)xmlPath, (string)xmlFile));
+									xDoc.Load(Path.Combine(xmlPath, xmlFile));
 
 									foreach(XmlNode node in xDoc.SelectNodes("/root/commercial")) {
 										double[] comm = new double[2];
@@ -118,7 +118,7 @@ namespace Wellenor.Plugins {
 
 							if (hasError) {
 								DumpCommercialsXml.WriteCommercials(
-									Path.Combine((string)xmlPath,
+									Path.Combine(xmlPath,
 									BaseAction.ChangeFileExtension(outputFile, "xml", false)),
 									commList);
 								lows.Info("Commercials file created for joined file");

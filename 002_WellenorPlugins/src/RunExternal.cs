@@ -76,7 +76,7 @@ namespace Wellenor.Plugins
                         else if (metaStore.ContainsKey(m.Groups[1].Value))
                         {
                             Wellenor.Common.MetadataItem mdi =(Wellenor.Common.MetadataItem) metaStore[m.Groups[1].Value];
-                            arglist = arglist.Replace(m.Value,((object) mdi.Value).ToString());
+                            arglist = arglist.Replace(m.Value,mdi.Value.ToString());
                         }
                     }
                 }
@@ -126,7 +126,7 @@ namespace Wellenor.Plugins
                     // A path that does not exist is taken as relative to InstallDir\Applications.
                     // This overwrites ProcessName, so a second Process call combines the path
                     // again.
-                    this.ProcessName = Path.Combine(Path.Combine(((BaseSettings)mySettings).InstallDir, "Applications"), this.ProcessName);
+                    this.ProcessName = Path.Combine(Path.Combine(mySettings.InstallDir, "Applications"), this.ProcessName);
                 }
 
                 lows.Info("Run {0} {1}", this.ProcessName, this.ArgumentsContext);
