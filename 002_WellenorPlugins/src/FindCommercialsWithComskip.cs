@@ -16,26 +16,26 @@ namespace Wellenor.Plugins
 		public override void Process()
 		{
 
-			string inputFolder;
+			string tempMpegFile;
 
-			string logoPath = System.IO.Path.Combine(lows.AppPath,"CommercialsXml");
-			string metaDataFileName = System.IO.Path.GetFileName(ChangeFileExtension((string)Context["InputFile"],"xml" ));
+			string commercialsXmlPath = System.IO.Path.Combine(lows.AppPath,"CommercialsXml");
+			string commercialsXmlFile = System.IO.Path.GetFileName(ChangeFileExtension((string)Context["InputFile"],"xml" ));
 
 			System.Collections.ArrayList commercials = new System.Collections.ArrayList();
 
 			try
 			{
 				// This is the converted MPEG path, not a folder.
-				inputFolder = (string)Context["TempMpeg"];
+				tempMpegFile = (string)Context["TempMpeg"];
 
 				// A saved commercial list named after the input file takes precedence over running
 				// the analyzer.
-				if (System.IO.File.Exists(System.IO.Path.Combine(logoPath,metaDataFileName)))
+				if (System.IO.File.Exists(System.IO.Path.Combine(commercialsXmlPath,commercialsXmlFile)))
 				{
 					System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
 					// With no resolver, loading the document never fetches external resources.
 					doc.XmlResolver = null;
-					doc.Load(System.IO.Path.Combine(logoPath,metaDataFileName));
+					doc.Load(System.IO.Path.Combine(commercialsXmlPath,commercialsXmlFile));
 					foreach(System.Xml.XmlNode node in doc.SelectNodes("/root/commercial"))
 					{
 						double[] detail = new double[2];

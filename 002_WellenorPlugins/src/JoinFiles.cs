@@ -59,8 +59,8 @@ namespace Wellenor.Plugins {
 						VideoSpan span = new VideoSpan();
 						string name = node.Attributes["path"].Value;
 						int order = Convert.ToInt32(node.Attributes["order"].Value);
-						Hashtable files = lows.GetMetaTags(name, MediaInfoDetail.Duration);
-						MetadataItem item = (MetadataItem)files["Duration"];
+						Hashtable metaTags = lows.GetMetaTags(name, MediaInfoDetail.Duration);
+						MetadataItem item = (MetadataItem)metaTags["Duration"];
 						// Duration is in 100-nanosecond units, and the integer division runs
 						// before the conversion to double, so the fraction is dropped:
 						// 18,005,000,000 gives 1800 seconds.
@@ -91,7 +91,7 @@ namespace Wellenor.Plugins {
 							// the files before it. After an 1800 s first file, a mark at 60 s in
 							// the second is written as 1860.
 							double offSet = 0;
-							bool hasError = true;
+							bool allFound = true;
 							foreach (VideoSpan vidSpan in vidSpans) {
 								string xmlFile = Path.GetFileName(ChangeFileExtension(vidSpan.File.FullName, "xml"));
 								if (File.Exists(Path.Combine(xmlPath, xmlFile))) {
@@ -109,14 +109,14 @@ namespace Wellenor.Plugins {
 								else {
 									// If any span has no commercial file, the merge stops and no
 									// joined commercial file is written.
-									hasError = false;
+									allFound = false;
 									break;
 								}
 							
 								offSet += vidSpan.StopPosition;
 							}
 
-							if (hasError) {
+							if (allFound) {
 								DumpCommercialsXml.WriteCommercials(
 									Path.Combine(xmlPath,
 									BaseAction.ChangeFileExtension(outputFile, "xml", false)),

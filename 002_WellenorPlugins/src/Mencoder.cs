@@ -80,16 +80,16 @@ namespace Wellenor.Plugins {
 						string mConfFile = Path.Combine(profileDir, "Mencoder.conf");
 						if (File.Exists(mConfFile)) {
 							using (StreamReader sr = File.OpenText(mConfFile)) {
-								string b = sr.ReadLine();
+								string line = sr.ReadLine();
 								string name = string.Empty;
 								string desc = string.Empty;
 								string ext = string.Empty;
 								string hres = string.Empty;
-								while (b != null) {
-									Match m_name = Regex.Match(b, @"\[(.*)\]");
-									Match m_desc = Regex.Match(b, @"profile-desc=""(.*)""");
-									Match m_ext = Regex.Match(b, @"#dtbextension=(.+)", RegexOptions.IgnoreCase);
-									Match m_hres = Regex.Match(b, "#dtbhres=\"(.+)\"", RegexOptions.IgnoreCase);
+								while (line != null) {
+									Match m_name = Regex.Match(line, @"\[(.*)\]");
+									Match m_desc = Regex.Match(line, @"profile-desc=""(.*)""");
+									Match m_ext = Regex.Match(line, @"#dtbextension=(.+)", RegexOptions.IgnoreCase);
+									Match m_hres = Regex.Match(line, "#dtbhres=\"(.+)\"", RegexOptions.IgnoreCase);
 
 									// The else-if chain lets one line set at most one field, with
 									// the section header checked first.
@@ -116,7 +116,7 @@ namespace Wellenor.Plugins {
 										ext = string.Empty;
 										hres = string.Empty;
 									}
-									b = sr.ReadLine();
+									line = sr.ReadLine();
 								}
 							}
 						}

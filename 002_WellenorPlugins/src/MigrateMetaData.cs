@@ -106,12 +106,12 @@ namespace Wellenor.Plugins
                         // disposed, so the file is closed before WMVIndex opens it.
                         if (index)
                         {
-                            WMVIndex ex = new WMVIndex();
+                            WMVIndex indexer = new WMVIndex();
                             // WMVIndex looks the file up through the same context key, so it sees
                             // the target path.
-                            ex.FileContext = TargetContext;
-                            ex.Context = Context;
-                            ex.Process();
+                            indexer.FileContext = TargetContext;
+                            indexer.Context = Context;
+                            indexer.Process();
                         }
                     }
                     else if (BaseSettings.ValidateWtvFile(targetFile, false))

@@ -67,9 +67,9 @@ namespace Wellenor.Plugins {
 			    string sName;
 			    // Extensions may be separated by ';' or ','. Each is applied to the original's
 			    // path.
-			    foreach (string filename in CleanupExt.Split(new char[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries)) 
+			    foreach (string ext in CleanupExt.Split(new char[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries)) 
                 {
-			        sName =  Path.ChangeExtension(replaceFile, filename);
+			        sName =  Path.ChangeExtension(replaceFile, ext);
 			        if (File.Exists(sName))
 			            File.Delete(sName);
 			    }
