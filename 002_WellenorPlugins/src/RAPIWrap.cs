@@ -76,7 +76,7 @@ namespace Wellenor.Plugins
 
         #endregion
 
-        private CopyFileStatus d;
+        private CopyFileStatus _statusHandler;
         public event CopyFileStatus Status
         {
             [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
@@ -84,27 +84,27 @@ namespace Wellenor.Plugins
             {
                 // Synchronized accessors make concurrent subscribe and unsubscribe safe against
                 // lost updates.
-                d = (CopyFileStatus)Delegate.Combine(d, value);
+                _statusHandler = (CopyFileStatus)Delegate.Combine(_statusHandler, value);
             }
             [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             remove
             {
-                d = (CopyFileStatus)Delegate.Remove(d, value);
+                _statusHandler = (CopyFileStatus)Delegate.Remove(_statusHandler, value);
             }
         }
 
-        private CopyFileComplete f;
+        private CopyFileComplete _completeHandler;
         public event CopyFileComplete Complete
         {
             [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             add
             {
-                f = (CopyFileComplete)Delegate.Combine(f, value);
+                _completeHandler = (CopyFileComplete)Delegate.Combine(_completeHandler, value);
             }
             [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             remove
             {
-                f = (CopyFileComplete)Delegate.Remove(f, value);
+                _completeHandler = (CopyFileComplete)Delegate.Remove(_completeHandler, value);
             }
         }
 
@@ -114,7 +114,7 @@ namespace Wellenor.Plugins
             {
                 // Copied to a local first so a concurrent unsubscribe cannot null the field
                 // between the check and the call.
-                CopyFileComplete handler = f;
+                CopyFileComplete handler = _completeHandler;
                 if (handler != null)
                     handler(new CompletedEventArgs(error, result));
             }
@@ -124,7 +124,7 @@ namespace Wellenor.Plugins
         {
             try
             {
-                CopyFileStatus handler = d;
+                CopyFileStatus handler = _statusHandler;
                 if (handler != null)
                     handler(new ProgressEventArgs((((double)bytesCopied) / ((double)totalBytes)) * 100.0));
             }
@@ -147,7 +147,6 @@ namespace Wellenor.Plugins
 
             // Structure used to initialize the RAPI connection.
             RAPIINIT rapinit = new RAPIINIT();
-            rapinit = new RAPIINIT();
 
             try
             {
