@@ -89,7 +89,7 @@ namespace Wellenor.Plugins
                 // Invalid characters are stripped from newFileName, which the names for a taken
                 // file below are built from too. "-  -", which is left by an empty value between
                 // two " - " separators, is collapsed to "-".
-                newFileName = newFileName.ToString().Trim().Replace("-  -","-").Replace(":","").Replace(@"\","").Replace("/","")
+                newFileName = newFileName.Trim().Replace("-  -","-").Replace(":","").Replace(@"\","").Replace("/","")
                     .Replace("*", "").Replace("?", "").Replace("\"", "").Replace("<", "").Replace(">", "").Replace("|", "");
                 string tmpName = string.Format("{0}{1}", 
                     newFileName, 

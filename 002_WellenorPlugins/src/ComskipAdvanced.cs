@@ -71,7 +71,7 @@ namespace Wellenor.Plugins {
                 
                 string xmlFile = FindCommercials.GetXmlFilename((string)Context[ContextFile]);
 
-                ArrayList commList = FindCommercials.ReadCommercials(Path.Combine((string)xmlPath, (string)xmlFile));
+                ArrayList commList = FindCommercials.ReadCommercials(Path.Combine(xmlPath, xmlFile));
 
                 // A stored commercial list skips the scan entirely.
                 if (commList.Count == 0) {

@@ -23,7 +23,7 @@ namespace Wellenor.Plugins
             this.Success = this.ValidateOutputPath();
             if (!this.Success)
                 return;
-            string fileName = (string)Context[ContextFile]; ;
+            string fileName = (string)Context[ContextFile];
             string outFileName = (string)Context["OutputFile"];
 
             // The output always gets a "wmv" extension, and the context holds that name even if

@@ -107,7 +107,7 @@ namespace Wellenor.Plugins
                 }
                 else
                     outFile = Path.Combine(mySettings.TempDirectory,
-                        (string)ChangeFileExtension((string)Context["OutputFile"], "dvr-ms", false));
+                        ChangeFileExtension((string)Context["OutputFile"], "dvr-ms", false));
 
                 if (comList == null)
                     throw new ArgumentNullException("Commercials", "Commercials list cannot be null.");

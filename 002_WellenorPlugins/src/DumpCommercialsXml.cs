@@ -56,14 +56,14 @@ namespace Wellenor.Plugins
                 string outputPath = string.Empty;
                 // The XML goes next to the input file, or into ComXmlPath under the same base
                 // name, creating that folder when needed.
-                if (((BaseSettings)mySettings).StoreXmlWithFiles)
+                if (mySettings.StoreXmlWithFiles)
                     outputPath = ChangeFileExtension((string)Context["InputFile"], "xml");
                 else
                 {
                     string baseName = Path.GetFileName(ChangeFileExtension((string)Context["InputFile"], "xml"));
-                    if (!Directory.Exists(((BaseSettings)mySettings).ComXmlPath))
-                        Directory.CreateDirectory(((BaseSettings)mySettings).ComXmlPath);
-                    outputPath = Path.Combine(((BaseSettings)mySettings).ComXmlPath, baseName);
+                    if (!Directory.Exists(mySettings.ComXmlPath))
+                        Directory.CreateDirectory(mySettings.ComXmlPath);
+                    outputPath = Path.Combine(mySettings.ComXmlPath, baseName);
                 }
 
                 WriteCommercials(outputPath, advert);
