@@ -36,8 +36,7 @@ namespace Wellenor.Plugins
 
 				if (FinalRender)
 				{
-                    string outputFile = ChangeFileExtension((string)Context["OutputFile"],"mpg");
-					act.OutputFile = outputFile;
+					act.OutputFile = ChangeFileExtension((string)Context["OutputFile"],"mpg");
 				}
 				else
 				{

@@ -20,7 +20,7 @@ namespace Wellenor.Plugins
             {
                 // The conversion only checks that the text is a whole number; a bad value throws
                 // and the old setting stays.
-                int num = Convert.ToInt32(value);
+                Convert.ToInt32(value);
                 _numMinutes = value;
             }
         }
