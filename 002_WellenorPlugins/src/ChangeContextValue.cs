@@ -93,9 +93,9 @@ namespace Wellenor.Plugins
                 System.Text.RegularExpressions.MatchCollection mucolExecuteStrings = System.Text.RegularExpressions.Regex.Matches(outputString, @"%([^%]+)%");
                 foreach (System.Text.RegularExpressions.Match mucolExecuteString in mucolExecuteStrings)
                 {
-                    string regName = Context[mucolExecuteString.Groups[1].Value] as String;
-                    if (!String.IsNullOrEmpty(regName))
-                        outputString = outputString.Replace(mucolExecuteString.Value, regName);
+                    string contextValue = Context[mucolExecuteString.Groups[1].Value] as String;
+                    if (!String.IsNullOrEmpty(contextValue))
+                        outputString = outputString.Replace(mucolExecuteString.Value, contextValue);
                 }
                 lows.Info(@"Context[""{0}""] = {1}", SourceContext, value);
                 // When CreateNewContext is set, the result goes to NewContextName and

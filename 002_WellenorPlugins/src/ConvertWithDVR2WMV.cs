@@ -146,7 +146,7 @@ namespace Wellenor.Plugins
                 }
 
                 lows.Info("Begin conversion of {0} to {1}", file2Convert, outPath);
-                bool outPathExists = false;
+                bool hung = false;
                 float oldProgress = 0;
                 int progressSameCounter = 0;
 
@@ -198,7 +198,7 @@ namespace Wellenor.Plugins
 								if (progressSameCounter == 10)
 								{
 									Cancel();
-									outPathExists = true;
+									hung = true;
 								}
 								else
 								{
@@ -231,7 +231,7 @@ namespace Wellenor.Plugins
                                 {
                                     lows.Info(outex.Message);
                                     Cancel();
-                                    outPathExists = true;
+                                    hung = true;
                                 }
                             }
                         }
@@ -244,7 +244,7 @@ namespace Wellenor.Plugins
                 }//end dvr
                 // After a forced stop, output that reached over 99% is accepted and the metadata
                 // is copied over; anything less fails as hung.
-                if (outPathExists)
+                if (hung)
                 {
                     if (oldProgress > 99)
                     {

@@ -64,18 +64,18 @@ namespace Wellenor.Plugins
 			{
 				lows.Info(string.Format("Conversion Started: {0} to {1}",inputFile,outputFile));
 				Hashtable metadata = (Hashtable)Context["MetaData"];
-				bool wmTv = false;
-				bool acd = false;
+				bool isAtsc = false;
+				bool isAc3 = false;
 				// Either metadata entry may be absent; a missing entry leaves the flag false.
 				if (metadata["WM/WMRVATSCContent"]!=null)
-					wmTv = (bool)((MetadataItem)metadata["WM/WMRVATSCContent"]).Value;
+					isAtsc = (bool)((MetadataItem)metadata["WM/WMRVATSCContent"]).Value;
 				if (metadata["IsAudioAC3"]!=null)
-					acd = (bool)((MetadataItem)metadata["IsAudioAC3"]).Value;
+					isAc3 = (bool)((MetadataItem)metadata["IsAudioAC3"]).Value;
 
 				MpegConverter mc;
 				// The special graph is used only when streams are joined and the content is ATSC
 				// or AC3 audio; otherwise the standard converter runs.
-				if ((wmTv || acd) && JoinMpgStreams)
+				if ((isAtsc || isAc3) && JoinMpgStreams)
 					mc = new M71Converter(inputFile, outputFile);
 				else
 					mc = new MpegConverter(inputFile, outputFile);

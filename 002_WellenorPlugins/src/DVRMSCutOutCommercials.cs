@@ -232,7 +232,7 @@ namespace Wellenor.Plugins
                     }
 
 
-                    VideoSpanCollection processReset = new VideoSpanCollection();
+                    VideoSpanCollection retrySpans = new VideoSpanCollection();
                      
                     // The retry copy has a unique temp name, so concurrent retries in the same temp
                     // directory do not share it; it is deleted once the retry is done.
@@ -244,10 +244,10 @@ namespace Wellenor.Plugins
                     // The retry copy drops _retryOffset seconds at both ends, so the original
                     // spans are shifted by the start offset and kept inside the copy.
                     tempSpan.StopPosition = duration - _retryOffset;
-                    processReset.Add(tempSpan);
+                    retrySpans.Add(tempSpan);
                     LogSpan(tempSpan);
 
-                    DoSplice(tempFileInfo, processReset);
+                    DoSplice(tempFileInfo, retrySpans);
 
                     if (Success)
                     {
