@@ -47,10 +47,10 @@ namespace Wellenor.Plugins
                 IDictionary mdc = Context["MetaData"] as IDictionary;
                 // This lookup runs before the null check on mdc below, so a missing MetaData entry
                 // throws here and ends in the catch block.
-                MetadataItem secondaryDate = mdc["WM/MediaOriginalBroadcastDateTime"] as MetadataItem;
+                MetadataItem broadcastDate = mdc["WM/MediaOriginalBroadcastDateTime"] as MetadataItem;
                 string sDate = string.Empty;
-                if (secondaryDate != null)
-                    sDate = (string)secondaryDate.Value;
+                if (broadcastDate != null)
+                    sDate = (string)broadcastDate.Value;
                     
 
                 string newFileName = NamePattern;
