@@ -234,12 +234,8 @@ namespace Wellenor.Common
 		}
 		public IGraphBuilder CreateGraph()
 		{
-			object comGraph; 
-			DShowNET.IGraphBuilder graphBuilder = null;
 			// Creates the DirectShow filter graph manager by its class ID.
-			comGraph = (object) lows.CoCreateInstance("E436EBB3-524F-11CE-9F53-0020AF0BA770","filter graph");
-			graphBuilder = (DShowNET.IGraphBuilder) comGraph;
-			return graphBuilder;
+			return (DShowNET.IGraphBuilder) lows.CoCreateInstance("E436EBB3-524F-11CE-9F53-0020AF0BA770","filter graph");
 		}
 
 		/// <summary>

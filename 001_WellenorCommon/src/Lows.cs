@@ -155,8 +155,7 @@ namespace Wellenor.Common
 				Info("Created COM object '" + object_name + "'" );
 				// Both log lines run before creation, so "Created" is logged even when creation
 				// then fails.
-				object o          = Activator.CreateInstance(Type.GetTypeFromCLSID(g));
-				return o;
+				return Activator.CreateInstance(Type.GetTypeFromCLSID(g));
 			}
 			catch (Exception e)
 			{
