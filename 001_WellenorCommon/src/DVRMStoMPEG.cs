@@ -46,15 +46,13 @@ namespace Wellenor.Common
 		}
 		private string ConnectionXML(string srcfilter, string srcpin, string dstfilter, string dstpin)
 		{
-			string xml = "<connect direct=\"yes\" src=\"" + srcfilter + "\" srcpin=\"" + srcpin + "\" dest=\"" + dstfilter + "\" destpin=\"" + dstpin + "\"/>\n";
-			return xml;
+			return "<connect direct=\"yes\" src=\"" + srcfilter + "\" srcpin=\"" + srcpin + "\" dest=\"" + dstfilter + "\" destpin=\"" + dstpin + "\"/>\n";
 		}
 		private string ParameterXML(string name, string val)
 		{
 			// The value is escaped for XML; IDs and pin names in FilterXML and ConnectionXML are
 			// not.
-			string xml = "<PARAM name=\"" + name + "\" value=\"" + System.Security.SecurityElement.Escape(val) + "\"/>\n";
-			return xml;
+			return "<PARAM name=\"" + name + "\" value=\"" + System.Security.SecurityElement.Escape(val) + "\"/>\n";
 		}
 
 		/// <summary>
