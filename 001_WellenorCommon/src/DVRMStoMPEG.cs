@@ -9,7 +9,7 @@ namespace Wellenor.Common
 	/// </summary>
 	public class DVRMStoMPEG : GraphRenderer
 	{
-		private string m_FileOutputFilterGuid = "3E8868CB-5FE8-402C-AA90-CB1AC6AE3240"; // Wellenor.Common.DumpFilter.DLL
+		private string m_FileOutputFilterGuid = API.GUID_CYERLINK_DUMP_FILTER; // Wellenor.Common.DumpFilter.DLL
 		private string m_MultiplexorFilterGuid = "BC650178-0DE4-47DF-AF50-BBD9C7AEF5A9";// mainconcept mpeg multiplexor
 		public DVRMStoMPEG()
 		{
@@ -99,11 +99,11 @@ namespace Wellenor.Common
 			enumpins.Next(1, out pin, out pinsfetched);
 			while (pin != null)
 			{
-				decrypt = (DShowNET.IBaseFilter) lows.CoCreateInstance("C4C4C4F2-0049-4E2B-98FB-9537F6CE516D","decrypt filter");
+				decrypt = (DShowNET.IBaseFilter) lows.CoCreateInstance(API.GUID_DECYPT_FILTER,"decrypt filter");
 				iconnectioncount++;
 				sDecryptInstance = "decypt" + iconnectioncount;
 				graph.AddFilter(decrypt,sDecryptInstance);
-				sb.Append(FilterXML(sDecryptInstance,"C4C4C4F2-0049-4E2B-98FB-9537F6CE516D",""));
+				sb.Append(FilterXML(sDecryptInstance,API.GUID_DECYPT_FILTER,""));
 				sbconnections.Append( ConnectWithXML(graph, "dvrms",dvrms, sDecryptInstance, decrypt, true) );
 				// Decrypt to muxer may fail without an error; only the connection XML is left out.
 				sbconnections.Append( ConnectWithXML(graph, sDecryptInstance, decrypt, "muxer",muxer, false) );
