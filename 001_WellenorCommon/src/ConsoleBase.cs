@@ -61,7 +61,7 @@ namespace Wellenor.Common
                 Context["Graph"] = lows.StandardFileProperty(cl, "/gf", sWorkingDirectory);
                 Context["WorkingDirectory"] = sWorkingDirectory;
                 Context["HideProgress"] = cl.Exists("/hideprogress");
-                Context["InstallDir"] = ((BaseSettings)settings).InstallDir;
+                Context["InstallDir"] = settings.InstallDir;
                 Context["RunDir"] = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                 Context["TempFolder"] = settings.TempDirectory;
 
@@ -189,7 +189,7 @@ namespace Wellenor.Common
                 {
                     if (profiles.ContainsKey(act))
                     {
-                        ActionCollection ac = profiles[act] as ActionCollection;
+                        ActionCollection ac = profiles[act];
                         actionCollectionList.Add(ac);
                     }
                     else
@@ -209,7 +209,7 @@ namespace Wellenor.Common
                         if (lows.TestConditions(MetaTags, cd.CC, cd.Operator))
                         {
                             lows.Info(string.Format("\"{0}\" is a match.", cd.Description));
-                            ActionCollection ac = profiles[cd.ProfileName] as ActionCollection;
+                            ActionCollection ac = profiles[cd.ProfileName];
                             if (ac != null)
                                 actionCollectionList.Add(ac);
 
