@@ -124,8 +124,8 @@ namespace Wellenor.Common
                 // "show.wtv", so metadata and actions work on the media file.
                 if (Path.GetExtension((string)Context["InputFile"]).ToLower() == ".xml")
                 {
-                    string strTemp = (string)Context["InputFile"];
-                    Context["InputFile"] = strTemp.Remove(strTemp.Length - 4);
+                    string inputFile = (string)Context["InputFile"];
+                    Context["InputFile"] = inputFile.Remove(inputFile.Length - 4);
                 }
 
                 MediaInfoDetail mediaInfoDetail = MediaInfoDetail.FileInfo;
