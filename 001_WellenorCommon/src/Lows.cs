@@ -466,10 +466,10 @@ namespace Wellenor.Common
                                 encodedPath = HttpUtility.UrlEncode(serverPath);
                             else
                                 encodedPath = serverPath;
-                            string strDvrmsPath = string.Format(metaDataSettings.SageFileQueryUrl, encodedPath);
+                            string requestUrl = string.Format(metaDataSettings.SageFileQueryUrl, encodedPath);
                             try
                             {
-                                sageXdoc = DownloadFromSage(strDvrmsPath, true);
+                                sageXdoc = DownloadFromSage(requestUrl, true);
                             }
                             catch (Exception ex)
                             {
@@ -496,11 +496,11 @@ namespace Wellenor.Common
                                             encodedPath = HttpUtility.UrlEncode(altDvrmsPath);
                                         else
                                             encodedPath = altDvrmsPath;
-                                        strDvrmsPath = string.Format(metaDataSettings.SageFileQueryUrl, encodedPath);
+                                        requestUrl = string.Format(metaDataSettings.SageFileQueryUrl, encodedPath);
 
                                         try
                                         {
-                                            sageXdoc = DownloadFromSage(strDvrmsPath, true);
+                                            sageXdoc = DownloadFromSage(requestUrl, true);
                                             break;
                                         }
                                         catch (Exception taex)
@@ -526,11 +526,11 @@ namespace Wellenor.Common
                             // empty server reply is told apart.
                             if (SageXmlToDTBMetadata(sageXdoc, metaTagsList, DvrmsPath))
                             {
-                                Info("MetaData retrieved from: {0}", strDvrmsPath);
+                                Info("MetaData retrieved from: {0}", requestUrl);
                             }
                             else
                             {
-                                Info("MetaData could not be retrieved from: {0}", strDvrmsPath);
+                                Info("MetaData could not be retrieved from: {0}", requestUrl);
                             }
                         }
                     }   // use sage
@@ -842,7 +842,7 @@ namespace Wellenor.Common
         /// </summary>
         public static bool SageXmlToDTBMetadata(XmlDocument sageXdoc, Hashtable metaCopy, string DvrmsPath)
         {
-            int tempCount = metaCopy.Count;
+            int countBefore = metaCopy.Count;
             if (sageXdoc != null && sageXdoc.HasChildNodes)
             {
                 XmlNode airing = sageXdoc.SelectSingleNode("/sageShowInfo/showList/show/airing");
@@ -1093,7 +1093,7 @@ namespace Wellenor.Common
                     }
                 }
             }
-            return metaCopy.Count > tempCount;
+            return metaCopy.Count > countBefore;
         }
 
         public static void DeleteProfile(ActionCollection Profile)
