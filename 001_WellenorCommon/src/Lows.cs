@@ -871,7 +871,7 @@ namespace Wellenor.Common
                                 metaCopy.Add("startTime", new MetadataItem("startTime", airing.Attributes[i].Value, DirectShowLib.SBE.MetadataItemType.String));
                                 break;
                             case "duration":
-                                duration = Convert.ToInt64(airing.Attributes[i].Value) * (long)10000000;
+                                duration = Convert.ToInt64(airing.Attributes[i].Value) * 10000000;
 
                                 metaCopy.Add("Duration", new MetadataItem("Duration", 
                                     duration, 
